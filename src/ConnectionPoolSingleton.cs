@@ -1,0 +1,53 @@
+using System;
+using AlmeZo.CALLEDOR.Utilities;
+using AlmeZo.CALLEDOR.Utilities.DB;
+using AlmeZo.CALLEDOR.Utilities.Configuration;
+
+namespace AlmeZo.CALLEDOR.LogProcessor
+{
+    class ConnectionPoolSingleton
+    {
+        private TmConnectionPool connPool_ = null;
+
+        public TmConnectionPool ConnPool
+        {
+            get { return connPool_; }
+        }
+
+        private static ConnectionPoolSingleton s_connPool = null;
+
+        public ConnectionPoolSingleton()
+        {
+            int dbPoolMin_ = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMin", 10);
+            int dbPoolMax_ = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMax", 200);
+            int dbPoolMax_Ray = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMax", 50);
+
+            Logger.Instance.Debug(string.Format("WEB_APP_VIRTUAL_PATH : [{0}], SYSTEM_DATABASE_CONNECTION_STRING : [{1}]",
+                                                "/WebApp",
+                                                "db_CMConnectionString"));
+            IConnectionString cs = new SystemConnectionStrings("/WebApp",
+                                                               "db_CMConnectionString");
+            Logger.Instance.Debug(string.Format("ConnectionString : [{0}]", cs));
+            connPool_ = new TmConnectionPool(dbPoolMax_, dbPoolMin_, dbPoolMax_Ray, cs);
+        }
+
+        public static ConnectionPoolSingleton Instance()
+        {
+            if (null == s_connPool)
+            {
+                Logger.Instance.Info("connection pool is empty, ready to re-create one");
+                s_connPool = new ConnectionPoolSingleton();
+                if (null == s_connPool)
+                {
+                    Logger.Instance.Warn("connection pool is null -- Exception!");
+                }
+            }
+            else
+            {
+                Logger.Instance.Info("connection pool is not empty!");
+            }
+
+            return s_connPool;
+        }
+    }
+}
