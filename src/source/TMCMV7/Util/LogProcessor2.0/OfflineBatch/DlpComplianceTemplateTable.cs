@@ -477,9 +477,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             m_sqlCmd.CommandText = "IF NOT EXISTS (SELECT * FROM tb_DataLossPreventionComplianceTemplate WITH(NOLOCK) WHERE Guid = @guid AND Name = @name AND Severity = @severity AND Language = @language) " +
                 "BEGIN " +
                 "IF EXISTS (SELECT * FROM tb_DataLossPreventionComplianceTemplate WITH(NOLOCK) WHERE Guid = @guid AND Language = @language) " +
-                "UPDATE tb_DataLossPreventionComplianceTemplate SET Name = @name, Severity = @severity, Code = ISNULL((SELECT Code FROM tb_DataLossPreventionSeverityLocalizationMapping WITH(NOLOCK) WHERE Language = @language AND Severity = @severity), 4) WHERE Guid = @guid " +
+                "UPDATE tb_DataLossPreventionComplianceTemplate SET Name = @name, Severity = @severity, Code = ISNULL((SELECT Code FROM tb_DataLossPreventionSeverityLocalizationMapping WITH(NOLOCK) WHERE Language = @language AND Severity = @severity), 4) WHERE Guid = @guid AND Language = @language " +
                 "ELSE IF EXISTS (SELECT * FROM tb_DataLossPreventionComplianceTemplate WITH(NOLOCK) WHERE Name = @name AND Language = @language) " +
-                "UPDATE tb_DataLossPreventionComplianceTemplate SET Guid = @guid, Severity = @severity, Code = ISNULL((SELECT Code FROM tb_DataLossPreventionSeverityLocalizationMapping WITH(NOLOCK) WHERE Language = @language AND Severity = @severity), 4) WHERE Name = @name " +
+                "UPDATE tb_DataLossPreventionComplianceTemplate SET Guid = @guid, Severity = @severity, Code = ISNULL((SELECT Code FROM tb_DataLossPreventionSeverityLocalizationMapping WITH(NOLOCK) WHERE Language = @language AND Severity = @severity), 4) WHERE Name = @name AND Language = @language " +
                 "ELSE IF EXISTS (SELECT Code FROM tb_DataLossPreventionSeverityLocalizationMapping WITH(NOLOCK) WHERE Language = @language AND Severity = @severity) " +
                 "INSERT INTO tb_DataLossPreventionComplianceTemplate SELECT @guid, @name, @severity, Code, @language FROM tb_DataLossPreventionSeverityLocalizationMapping WITH(NOLOCK) WHERE Language = @language AND Severity = @severity " +
                 "ELSE " +
@@ -515,7 +515,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             m_sqlCmd = new SqlCommand();
             m_sqlCmd.Connection = conn;
             m_sqlCmd.CommandType = System.Data.CommandType.Text;
-            m_sqlCmd.CommandText = "IF NOT EXISTS (SELECT * FROM tb_DataLossPreventionIdentifier WITH(NOLOCK) WHERE Guid = @guid AND Name = @name AND Language = @language) BEGIN IF EXISTS (SELECT * FROM tb_DataLossPreventionIdentifier WITH(NOLOCK) WHERE Guid = @guid AND Language = @language) UPDATE tb_DataLossPreventionIdentifier SET Name = @name WHERE Guid = @guid ELSE IF EXISTS (SELECT * FROM tb_DataLossPreventionIdentifier WITH(NOLOCK) WHERE Name = @name AND Language = @language) UPDATE tb_DataLossPreventionIdentifier SET Guid = @guid WHERE Name = @name ELSE INSERT INTO tb_DataLossPreventionIdentifier VALUES(@guid, @name, @language) END";
+            m_sqlCmd.CommandText = "IF NOT EXISTS (SELECT * FROM tb_DataLossPreventionIdentifier WITH(NOLOCK) WHERE Guid = @guid AND Name = @name AND Language = @language) BEGIN IF EXISTS (SELECT * FROM tb_DataLossPreventionIdentifier WITH(NOLOCK) WHERE Guid = @guid AND Language = @language) UPDATE tb_DataLossPreventionIdentifier SET Name = @name WHERE Guid = @guid AND Language = @language ELSE IF EXISTS (SELECT * FROM tb_DataLossPreventionIdentifier WITH(NOLOCK) WHERE Name = @name AND Language = @language) UPDATE tb_DataLossPreventionIdentifier SET Guid = @guid WHERE Name = @name AND Language = @language ELSE INSERT INTO tb_DataLossPreventionIdentifier VALUES(@guid, @name, @language) END";
             m_sqlCmd.Parameters.Add(new SqlParameter("@guid", System.Data.SqlDbType.VarChar, 36));
             m_sqlCmd.Parameters.Add(new SqlParameter("@name", System.Data.SqlDbType.NVarChar, 256));
             m_sqlCmd.Parameters.Add(new SqlParameter("@language", System.Data.SqlDbType.VarChar, 10));

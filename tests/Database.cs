@@ -1,0 +1,52 @@
+extern alias LogProcessor;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using AlmeZo.CALLEDOR.LogProcessor;
+using AlmeZo.CALLEDOR.Utilities.DB;
+using Xunit;
+using Sql = LogProcessor::System.Data.SqlClient;
+
+namespace AlmeZo.CALLEDOR.LogProcessor.Tests
+{
+    /// <summary>The tests that share the database run one at a time, in the run folder, through the program's pool.</summary>
+    [CollectionDefinition("database")]
+    public class DatabaseCollection : ICollectionFixture<Database> { }
+
+    public class Database
+    {
+        public Database()
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        public static TmConnectionPool Pool
+        {
+            get { return ConnectionPoolSingleton.Instance().ConnPool; }
+        }
+
+        public static List<object[]> Rows(string sql)
+        {
+            List<object[]> rows = new List<object[]>();
+            using (IAutoConn conn = Pool.GetConnection())
+            using (Sql.SqlDataReader r = new Sql.SqlCommand(sql, conn.SqlConn).ExecuteReader())
+            {
+                while (r.Read())
+                {
+                    object[] row = new object[r.FieldCount];
+                    r.GetValues(row);
+                    rows.Add(row);
+                }
+            }
+            return rows;
+        }
+
+        public static void Execute(string sql)
+        {
+            using (IAutoConn conn = Pool.GetConnection())
+            {
+                new Sql.SqlCommand(sql, conn.SqlConn).ExecuteNonQuery();
+            }
+        }
+    }
+}
