@@ -6,6 +6,7 @@ using AlmeZo.CALLEDOR.LogProcessor;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using Xunit;
 using Sql = LogProcessor::System.Data.SqlClient;
+using Mq = LogProcessor::System.Messaging;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.Tests
 {
@@ -18,6 +19,18 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
         public Database()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            string queues = Path.Combine(Path.GetTempPath(), "calledor-test-queues-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("CALLEDOR_MSMQ_ROOT", queues);
+            CALLEDORInfo.SetGUID("0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0");
+        }
+
+        /// <summary>Sends an MCP body to a queue of LogMeta.5.5.xml, as a product would.</summary>
+        public static void Send(string queueName, string label, byte[] body)
+        {
+            using (Mq.MessageQueue queue = new Mq.MessageQueue(@".\private$\" + queueName))
+            {
+                queue.Send(new Mq.Message { Label = label, BodyStream = new MemoryStream(body) });
+            }
         }
 
         public static TmConnectionPool Pool

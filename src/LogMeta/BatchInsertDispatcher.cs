@@ -37,6 +37,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
                 throw new ArgumentNullException("Received a null message");
             }
             BatchLogWorker batchWorker = new BatchLogWorker(m_handlerFactory, m_connPool.GetConnection());
+            batchWorker.BulkTimeoutSec = m_bulkTimeoutSec;
 
             ThreadPool.QueueUserWorkItem(new WaitCallback(batchWorker.Run), args.logMessages);
         }

@@ -177,7 +177,7 @@ namespace System.Data.SqlClient
                     string.Join(", ", pairs.Select(p => "\"" + names[p[1]] + "\"")));
                 using (NpgsqlBinaryImporter importer = conn.BeginBinaryImport(copy))
                 {
-                    importer.Timeout = TimeSpan.FromSeconds(BulkCopyTimeout <= 0 ? 3600 : BulkCopyTimeout);
+                    importer.Timeout = TimeSpan.FromSeconds(BulkCopyTimeout <= 0 ? int.MaxValue / 1000 : Math.Min(BulkCopyTimeout, int.MaxValue / 1000));
                     foreach (DataRow row in table.Rows)
                     {
                         if (row.RowState == DataRowState.Deleted) continue;

@@ -1,10 +1,8 @@
 using System;
 using System.Data;
-using System.Messaging;
 using System.Data.SqlClient;
 
 using AlmeZo.CALLEDOR.MCP;
-using AlmeZo.CALLEDOR.LibMCP.Utility;
 
 namespace AlmeZo.CALLEDOR.LogProcessor
 {
@@ -115,6 +113,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
         , UInt32 = 2
         , Int16 = 3
         , UInt16 = 4
+        , Int = Int32, UInt = UInt32, Short = Int16, UShort = UInt16
 
 
     }

@@ -36,7 +36,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 
             if ("" != xpn.GetAttribute("required", "")) {
                 int num = 0;
-                int.TryParse(xpn.GetAttribute("required", null), out num);
+                int.TryParse(xpn.GetAttribute("required", ""), out num);
                 if (num > 0) {
                     isRequired = true;
                 }

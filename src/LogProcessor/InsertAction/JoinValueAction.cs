@@ -31,7 +31,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
         }
 
         #region ICommand Members
-        public void Invoke(ICommandArgs args)
+        public void Execute(ICommandArgs args)
         {
             this.setLocalVarValue(args);
         }
@@ -63,7 +63,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
 
         void setLocalVarValue(ICommandArgs args)
         {
-            MessageElementCollection collections = args.MQMessage.Message.Elements;
+            OneByOneCommandArgs state = (OneByOneCommandArgs)args.State;
+            LocalVariableCollection localVariables = state.Context.LocalVariables;
+            MessageElementCollection collections = args.MCPMessage.Elements;
             MsgElement me = null;
             if (collections.Contains(m_slfidMCPOID))
             {
@@ -85,7 +87,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
                 SqlCommand cmdInsert = null;
                 try
                 {
-                    cmd = new SqlCommand(sql, args.Connection.SqlConn);
+                    cmd = new SqlCommand(sql, state.Connection);
                     cmd.CommandType = CommandType.Text;
                     SqlParameter param = new SqlParameter(m_tableName + "_Value", SqlDbType.NVarChar);
                     param.Value = me.GetString();
@@ -96,13 +98,13 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
                     {
                         if (dr.Read())
                         {
-                            args.LocalVariables[m_varName] = dr["OID"].ToString();
+                            localVariables[m_varName] = dr["OID"].ToString();
                             found = true;
                         }
                     }
                     if (!found)
                     {
-                        cmdInsert = new SqlCommand(sqlInsert, args.Connection.SqlConn);
+                        cmdInsert = new SqlCommand(sqlInsert, state.Connection);
                         SqlParameter paramI = new SqlParameter(m_tableName + "_Value", SqlDbType.NVarChar);
                         paramI.Value = me.GetString();
                         cmdInsert.Parameters.Add(paramI);
@@ -110,7 +112,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
                         object newOid = cmdInsert.ExecuteScalar();
                         if (newOid != null && newOid != DBNull.Value)
                         {
-                            args.LocalVariables[m_varName] = newOid.ToString();
+                            localVariables[m_varName] = newOid.ToString();
                         }
                     }
                 }
@@ -128,11 +130,11 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
 
                 
                 //No value is selected and no default value is given, exception should be thrown
-                if (false == args.LocalVariables.ContainsKey(m_varName))
+                if (false == localVariables.ContainsKey(m_varName))
                 {
                     if (null != m_defaultVal)
                     {
-                        args.LocalVariables.Add(m_varName, m_defaultVal);
+                        localVariables.Add(m_varName, m_defaultVal);
                     }
                     else
                     {
@@ -144,7 +146,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
             }
             else
             { // MessageList doesn't contain needed MsgElement
-                args.LocalVariables[m_varName] = m_defaultVal;
+                localVariables[m_varName] = m_defaultVal;
             }
         }
     }

@@ -2,8 +2,6 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 {
     using System.Messaging;
 
-    using AlmeZo.GallaTra.Global;
-    using AlmeZo.CALLEDOR.Utilities.MessageUtility;
 
     class NullMQMsgHandler : IMQMessageHandler
     {

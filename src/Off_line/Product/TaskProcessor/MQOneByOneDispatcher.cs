@@ -3,9 +3,7 @@ using System.Threading;
 using System.Messaging;
 using System.Xml.XPath;
 
-using CALLEDOR;
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.AU;
 using System.Globalization;
 
 namespace AlmeZo.CALLEDOR.LogProcessor

@@ -62,7 +62,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 		{
 			byte[] body = new byte[mqMsg.BodyStream.Length];
 			mqMsg.BodyStream.Read(body, 0, (int)mqMsg.BodyStream.Length);
-			if (m_byteOrder != ByteOrder.EndianNone)
+			if (m_byteOrder == ByteOrder.HostOrder)
 			{
 				return MCP.Message.FromHostStream(body, 0, body.Length);
 			}

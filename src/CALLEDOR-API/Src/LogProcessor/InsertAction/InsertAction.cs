@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using AlmeZo.CALLEDOR.LogProcessor.OfflineBatch;
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.CALLEDOR.Common.Utilities;
 using log4net;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Data.SqlClient;
 
-using CALLEDOR;
 using AlmeZo.CALLEDOR.Utilities.DB;
 
 using System.Xml.XPath;
@@ -29,7 +28,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 
             List<ICommand> bulkInserts = new List<ICommand>();
 
-            if (xpni.MoveNext())
+            while (xpni.MoveNext())
             {
                 XPathNavigator currentNode = xpni.Current;
                 try
