@@ -144,3 +144,164 @@ CREATE FUNCTION sp_FinishVirusEvent(Endpoint varchar, LastFileId int) RETURNS vo
     INSERT INTO tb_VirusEventSummary
         SELECT sp_FinishVirusEvent.Endpoint, LastFileId, count(*) FROM tb_VirusEventFile f WHERE f.Endpoint = sp_FinishVirusEvent.Endpoint;
 $$ LANGUAGE sql;
+
+-- Directory services: servers to sync (1 AD OU/computer, 2 OfficeScan, 3 Deep Security, 4 AD users,
+-- 5 AD groups, 6 AD group members); passwords are EncryptDecrypt cipher text.
+CREATE TABLE tb_ADServiceSetting (
+    ID              serial        PRIMARY KEY,
+    ServerURL       varchar(256)  NOT NULL,
+    Port            int           NULL,
+    Username        varchar(256)  NULL,
+    Password        varchar(1024) NULL,
+    IsHTTPS         boolean       NOT NULL DEFAULT false,
+    ServerType      int           NOT NULL,
+    ServerVersion   varchar(64)   NULL,
+    IsEnable        boolean       NOT NULL DEFAULT true,
+    IntervalInHours int           NOT NULL DEFAULT 24,
+    FailType        int           NOT NULL DEFAULT 0,
+    LastUpdateTime  timestamp     NULL
+);
+
+CREATE TABLE tb_AD_UserSyncJournal (
+    LUT    timestamp     NOT NULL,
+    Status int           NOT NULL,
+    Remark varchar(1024) NULL
+);
+
+CREATE TABLE tb_SystemEventLog (
+    LogTime   timestamp     NOT NULL,
+    EventType int           NOT NULL,
+    Severity  int           NOT NULL,
+    Message   varchar(1024) NULL
+);
+
+-- Computers read from OfficeScan and Deep Security servers, by their tb_ADServiceSetting ID
+CREATE TABLE tb_ADComputerOfOSCE (
+    SettingID    int          NOT NULL,
+    Domain       varchar(256) NULL,
+    ComputerName varchar(256) NULL,
+    IP           varchar(45)  NULL,
+    MAC          varchar(32)  NULL,
+    GUID         varchar(36)  NULL
+);
+
+CREATE TABLE tb_ADComputerOfDSM (
+    SettingID   int          NOT NULL,
+    HostID      varchar(64)  NULL,
+    HostName    varchar(256) NULL,
+    DisplayName varchar(256) NULL,
+    IP          varchar(45)  NULL,
+    Platform    varchar(256) NULL
+);
+
+-- The AD data comes in two sets, A and B: syncs write the set not in use; when one succeeds
+-- (tb_ADServiceSetting FailType 0 with a new LastUpdateTime) its set becomes the one in use, takes
+-- the other tables from the old set, and the old set is emptied for the next sync.
+CREATE TABLE tb_AD_TableInUse (InUse char(1) NOT NULL);
+INSERT INTO tb_AD_TableInUse VALUES ('A');
+
+DO $$
+DECLARE s text;
+BEGIN
+    FOREACH s IN ARRAY ARRAY['A', 'B'] LOOP
+        EXECUTE format('CREATE TABLE tb_ADOU_%s (ServerID int NOT NULL, OuGuid varchar(36), DN varchar(1024) NOT NULL, Name varchar(256),
+                        ParentDN varchar(1024), LeftIndex int NOT NULL, RightIndex int NOT NULL)', s);
+        EXECUTE format('CREATE TABLE tb_ADComputer_%s (ServerID int NOT NULL, GUID varchar(36), Name varchar(256), DN varchar(1024),
+                        OuDN varchar(1024), DNSHostName varchar(256), OperatingSystem varchar(256))', s);
+        EXECUTE format('CREATE TABLE tb_AD_AllUserTmp_%s (DN varchar(1024) NOT NULL, ObjGUID varchar(36) NOT NULL, Domain varchar(256),
+                        SAMAccountName varchar(32), Type int, ManagerDN varchar(1024) NULL, OuDN varchar(1024), DisplayName varchar(256))', s);
+        EXECUTE format('CREATE TABLE tb_AD_ProxyMail_%s (GUID varchar(36) NOT NULL, Type int NOT NULL, Mail varchar(450) NOT NULL)', s);
+        EXECUTE format('CREATE TABLE tb_AD_UserExtraInfo_%s (Guid varchar(36) NOT NULL, UEI_Title varchar(128), UEI_Dept varchar(64),
+                        UEI_Office varchar(128), UEI_OfficePhoneNO varchar(64), UEI_HomePhoneNO varchar(64))', s);
+        EXECUTE format('CREATE TABLE tb_AD_Group_%s (GUID varchar(36) NOT NULL, Name varchar(256), DN varchar(1024), Domain varchar(256),
+                        IsScheduled boolean NOT NULL DEFAULT false)', s);
+        EXECUTE format('CREATE TABLE tb_AD_GroupMember_%s (GroupGuid varchar(36) NOT NULL, UserGuid varchar(36) NOT NULL)', s);
+    END LOOP;
+END $$;
+
+CREATE FUNCTION fn_AD_Tables(serverType int) RETURNS text[] AS $$
+    SELECT CASE serverType
+        WHEN 1 THEN ARRAY['tb_ADOU', 'tb_ADComputer']
+        WHEN 4 THEN ARRAY['tb_AD_AllUserTmp', 'tb_AD_ProxyMail', 'tb_AD_UserExtraInfo']
+        WHEN 5 THEN ARRAY['tb_AD_Group']
+        WHEN 6 THEN ARRAY['tb_AD_GroupMember']
+        ELSE ARRAY['tb_ADOU', 'tb_ADComputer', 'tb_AD_AllUserTmp', 'tb_AD_ProxyMail', 'tb_AD_UserExtraInfo', 'tb_AD_Group', 'tb_AD_GroupMember'] END;
+$$ LANGUAGE sql IMMUTABLE;
+
+CREATE FUNCTION sp_AD_CheckTableInUse(OUT OUT_TABLE_IN_USE char(1)) AS $$
+    SELECT InUse FROM tb_AD_TableInUse;
+$$ LANGUAGE sql;
+
+-- Empties every AD table of the set not in use, before a sync writes it.
+CREATE FUNCTION sp_AD_CleanTables() RETURNS void AS $$
+DECLARE t text; free text := CASE (SELECT InUse FROM tb_AD_TableInUse) WHEN 'A' THEN 'B' ELSE 'A' END;
+BEGIN
+    FOREACH t IN ARRAY fn_AD_Tables(0) LOOP
+        EXECUTE format('TRUNCATE %s_%s', t, free);
+    END LOOP;
+END $$ LANGUAGE plpgsql;
+
+-- The synced set (not in use) becomes the one in use: it takes the other syncs' tables from the set in use.
+CREATE FUNCTION tr_ADServiceSetting_SyncDone() RETURNS trigger AS $$
+DECLARE t text; used text := (SELECT InUse FROM tb_AD_TableInUse); synced text;
+BEGIN
+    synced := CASE used WHEN 'A' THEN 'B' ELSE 'A' END;
+    FOREACH t IN ARRAY fn_AD_Tables(0) LOOP
+        IF NOT t = ANY (fn_AD_Tables(NEW.ServerType)) THEN
+            EXECUTE format('TRUNCATE %1$s_%2$s; INSERT INTO %1$s_%2$s SELECT * FROM %1$s_%3$s', t, synced, used);
+        END IF;
+        EXECUTE format('TRUNCATE %s_%s', t, used);
+    END LOOP;
+    UPDATE tb_AD_TableInUse SET InUse = synced;
+    RETURN NULL;
+END $$ LANGUAGE plpgsql;
+
+CREATE TRIGGER tr_ADServiceSetting_SyncDone AFTER UPDATE ON tb_ADServiceSetting FOR EACH ROW
+    WHEN (NEW.FailType = 0 AND NEW.LastUpdateTime IS DISTINCT FROM OLD.LastUpdateTime AND NEW.ServerType IN (1, 4, 5, 6))
+    EXECUTE FUNCTION tr_ADServiceSetting_SyncDone();
+
+-- A group sync keeps the member-sync schedule of the groups it read again.
+CREATE FUNCTION sp_AD_SyncScheduleGroupList(Source text, Destination text) RETURNS void AS $$
+BEGIN
+    EXECUTE format('UPDATE tb_AD_Group_%s d SET IsScheduled = s.IsScheduled FROM tb_AD_Group_%s s WHERE d.GUID = s.GUID',
+                   Destination, Source);
+END $$ LANGUAGE plpgsql;
+
+-- The groups in use whose members are synced.
+CREATE FUNCTION sp_AD_QueryScheduleGroupList() RETURNS TABLE (Domain varchar, GUID varchar, DN varchar) AS $$
+BEGIN
+    RETURN QUERY EXECUTE format('SELECT Domain, GUID, DN FROM tb_AD_Group_%s WHERE IsScheduled', (SELECT InUse FROM tb_AD_TableInUse));
+END $$ LANGUAGE plpgsql;
+
+CREATE VIEW v_AD_AllUserTmp AS
+    SELECT * FROM tb_AD_AllUserTmp_A WHERE (SELECT InUse FROM tb_AD_TableInUse) = 'A'
+    UNION ALL
+    SELECT * FROM tb_AD_AllUserTmp_B WHERE (SELECT InUse FROM tb_AD_TableInUse) = 'B';
+
+-- Users with their manager's GUID; a user whose manager chain leads back to the user is in a
+-- manager circle and gets ManagerGUID AAAAAAAA-CCCC-0000-0000-000000000000.
+CREATE VIEW v_AD_User AS
+    WITH RECURSIVE chain (StartGuid, StartDN, DN, ManagerDN, Path) AS (
+        SELECT ObjGUID, DN, DN, ManagerDN, ARRAY[DN::text] FROM v_AD_AllUserTmp
+        UNION ALL
+        SELECT c.StartGuid, c.StartDN, m.DN, m.ManagerDN, c.Path || m.DN::text
+        FROM chain c JOIN v_AD_AllUserTmp m ON m.DN = c.ManagerDN
+        WHERE NOT m.DN::text = ANY (c.Path)
+    )
+    SELECT u.ObjGUID AS GUID, u.SAMAccountName, u.Domain, u.DisplayName, u.DN,
+           CASE WHEN EXISTS (SELECT 1 FROM chain c WHERE c.StartGuid = u.ObjGUID AND c.ManagerDN = c.StartDN)
+                THEN 'AAAAAAAA-CCCC-0000-0000-000000000000'
+                ELSE (SELECT m.ObjGUID FROM v_AD_AllUserTmp m WHERE m.DN = u.ManagerDN LIMIT 1) END AS ManagerGUID
+    FROM v_AD_AllUserTmp u;
+
+-- Members of the product's notification groups; Category 3 is an AD account ("DOMAIN\account").
+CREATE TABLE tb_NotificationGroupMember (
+    GroupID  varchar(38)  NOT NULL,
+    Name     varchar(256) NOT NULL,
+    Mail     varchar(450) NULL,
+    Category int          NOT NULL
+);
+
+CREATE FUNCTION sp_GetMailsInGroup(GroupID varchar) RETURNS TABLE (Name varchar, Mail varchar, Category int) AS $$
+    SELECT g.Name, g.Mail, g.Category FROM tb_NotificationGroupMember g WHERE g.GroupID = sp_GetMailsInGroup.GroupID;
+$$ LANGUAGE sql;

@@ -15,5 +15,6 @@ END \$\$;
 CREATE DATABASE "$DB" OWNER $ROLE;
 ALTER DATABASE "$DB" SET search_path = dbo, public;
 SQL
-cat stubs/sql/compat.sql db/schema.sql | PGPASSWORD=$ROLE psql -q -v ON_ERROR_STOP=1 -h localhost -U $ROLE -d $DB
+$PSQL -q -v ON_ERROR_STOP=1 -d $DB < stubs/sql/compat.sql
+PGPASSWORD=$ROLE psql -q -v ON_ERROR_STOP=1 -h localhost -U $ROLE -d $DB < db/schema.sql
 echo "database $DB ready"

@@ -789,7 +789,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     return false;
                 }
 
-                using (IAutoConn conn = m_dbConnPool.GetConnection())
+                IAutoConn conn = m_dbConnPool.GetConnection();
+                using (conn)
                 {
                     foreach (SearchResult result in results)
                     {

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.DirectoryServices;
 
-using CALLEDOR;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices;
 

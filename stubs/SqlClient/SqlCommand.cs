@@ -3,7 +3,9 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Npgsql;
 
@@ -70,17 +72,17 @@ namespace System.Data.SqlClient
             {
                 if (CommandType == CommandType.StoredProcedure)
                 {
-                    return new SqlDataReader(CallProcedure(behavior));
+                    return new SqlDataReader(CallProcedure(behavior), null, null);
                 }
                 TSql.Batch batch = TSql.Parse(CommandText);
                 if (batch.IsPlain)
                 {
                     NpgsqlCommand cmd = CreateNpgsqlCommand(batch.PlainSql);
-                    return new SqlDataReader(cmd.ExecuteReader(behavior), cmd);
+                    return new SqlDataReader(cmd.ExecuteReader(behavior), cmd, CommandText);
                 }
                 int affected;
                 DataTable last = batch.Run(this, out affected) ?? new DataTable();
-                return new SqlDataReader(last.CreateDataReader());
+                return new SqlDataReader(last.CreateDataReader(), null, CommandText);
             });
         }
 
@@ -130,16 +132,30 @@ namespace System.Data.SqlClient
         }
     }
 
-    /// <summary>A data reader over Npgsql's reader, or over a batch's materialized last result.</summary>
+    /// <summary>
+    /// A data reader over Npgsql's reader, or over a batch's materialized last result. Column names
+    /// are spelled as the command text spells them (PostgreSQL folds unquoted names to lower case).
+    /// </summary>
     public sealed class SqlDataReader : DbDataReader
     {
         private readonly DbDataReader m_inner;
         private readonly IDisposable m_owner;
+        private readonly Dictionary<string, string> m_spellings = new Dictionary<string, string>();
 
-        internal SqlDataReader(DbDataReader inner, IDisposable owner = null)
+        internal SqlDataReader(DbDataReader inner, IDisposable owner, string commandText)
         {
             m_inner = inner;
             m_owner = owner;
+            foreach (Match m in Regex.Matches(commandText ?? string.Empty, @"[A-Za-z_][A-Za-z0-9_]*"))
+            {
+                if (!m_spellings.ContainsKey(m.Value.ToLowerInvariant())) m_spellings.Add(m.Value.ToLowerInvariant(), m.Value);
+            }
+        }
+
+        private string Spelled(string name)
+        {
+            string spelled;
+            return m_spellings.TryGetValue(name, out spelled) ? spelled : name;
         }
 
         public override int Depth { get { return m_inner.Depth; } }
@@ -165,7 +181,7 @@ namespace System.Data.SqlClient
         public override short GetInt16(int ordinal) { return m_inner.GetInt16(ordinal); }
         public override int GetInt32(int ordinal) { return m_inner.GetInt32(ordinal); }
         public override long GetInt64(int ordinal) { return m_inner.GetInt64(ordinal); }
-        public override string GetName(int ordinal) { return m_inner.GetName(ordinal); }
+        public override string GetName(int ordinal) { return Spelled(m_inner.GetName(ordinal)); }
         public override int GetOrdinal(string name) { return m_inner.GetOrdinal(name); }
         public override string GetString(int ordinal) { return m_inner.GetString(ordinal); }
         public override object GetValue(int ordinal) { return m_inner.GetValue(ordinal); }
@@ -173,7 +189,15 @@ namespace System.Data.SqlClient
         public override bool IsDBNull(int ordinal) { return m_inner.IsDBNull(ordinal); }
         public override bool NextResult() { return m_inner.NextResult(); }
         public override bool Read() { return m_inner.Read(); }
-        public override DataTable GetSchemaTable() { return m_inner.GetSchemaTable(); }
+        public override DataTable GetSchemaTable()
+        {
+            DataTable schema = m_inner.GetSchemaTable();
+            if (schema != null)
+            {
+                foreach (DataRow column in schema.Rows) column["ColumnName"] = Spelled((string)column["ColumnName"]);
+            }
+            return schema;
+        }
         public override void Close() { m_inner.Close(); }
 
         protected override void Dispose(bool disposing)

@@ -33,7 +33,10 @@ namespace System.Data.SqlClient
                 : value is decimal ? SqlDbType.Decimal
                 : value is byte[] ? SqlDbType.VarBinary : SqlDbType.NVarChar;
             Value = value;
+            m_typeInferred = true;
         }
+
+        private readonly bool m_typeInferred;
 
         public string ParameterName { get; set; }
         public SqlDbType SqlDbType { get; set; }
@@ -77,7 +80,8 @@ namespace System.Data.SqlClient
                     case SqlDbType.Binary:
                     case SqlDbType.VarBinary:
                     case SqlDbType.Image: return NpgsqlDbType.Bytea;
-                    default: return NpgsqlDbType.Text;
+                    // A string given without a type (AddWithValue) is converted by the server to what the statement needs.
+                    default: return m_typeInferred ? NpgsqlDbType.Unknown : NpgsqlDbType.Text;
                 }
             }
         }
@@ -102,7 +106,8 @@ namespace System.Data.SqlClient
                     case NpgsqlDbType.Timestamp:
                     case NpgsqlDbType.Date: return Convert.ToDateTime(v, c);
                     case NpgsqlDbType.Bytea: return v;
-                    default:
+                    default: // strings
+
                         string s = v is Guid ? v.ToString() : Convert.ToString(v, c);
                         return Size > 0 && s.Length > Size ? s.Substring(0, Size) : s;
                 }

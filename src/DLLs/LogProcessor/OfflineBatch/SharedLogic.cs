@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using log4net;
 using Newtonsoft.Json;
-using AlmeZo.CALLEDOR.EncryptDecryptUtility;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
@@ -58,6 +57,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
          _UNKNOWN       = 0
         ,_MANAGER       = 1
         ,_NON_MANAGER   = 2
+        ,_ROLE          = _MANAGER
+        ,_USER          = _NON_MANAGER
     }
     #endregion
 

@@ -1,6 +1,5 @@
 using System.Management;
 
-using AlmeZo.CALLEDOR.Common;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 {

@@ -7,9 +7,6 @@ using log4net;
 using Microsoft.Win32;
 
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices;
-using AlmeZo.CALLEDOR.Utilities.XmlUtility;
-using AlmeZo.CALLEDOR.Utilities.PRToolKit.TMLINUX;
-using AlmeZo.CALLEDOR.Utilities.PRToolKit.SYSINFO;
 using AlmeZo.CALLEDOR.Utilities.DB;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch

@@ -10,7 +10,6 @@ using log4net;
 using AlmeZo.CALLEDOR.LogProcessor;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
-using AlmeZo.CALLEDOR.Utilities.ObjectUtilities;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 {
