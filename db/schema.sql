@@ -305,3 +305,274 @@ CREATE TABLE tb_NotificationGroupMember (
 CREATE FUNCTION sp_GetMailsInGroup(GroupID varchar) RETURNS TABLE (Name varchar, Mail varchar, Category int) AS $$
     SELECT g.Name, g.Mail, g.Category FROM tb_NotificationGroupMember g WHERE g.GroupID = sp_GetMailsInGroup.GroupID;
 $$ LANGUAGE sql;
+
+-- DLP incident notification: the scheduled summary's settings, its recipients and their export jobs
+CREATE TABLE tb_EventCenterSetting (
+    Event_ID     varchar(64) NOT NULL,
+    SettingField varchar(64) NOT NULL,
+    SettingValue varchar(256) NULL
+);
+INSERT INTO tb_EventCenterSetting VALUES
+    ('DLP_INCIDENT_SCHEDULED_SUMMARY', 'IDCB_Enable', '0'),
+    ('DLP_INCIDENT_SCHEDULED_SUMMARY', 'IDCB_IntervalInHours', '24'),
+    ('DLP_INCIDENT_SCHEDULED_SUMMARY', 'IDCB_Format', '1'),
+    ('DLP_INCIDENT_SCHEDULED_SUMMARY', 'IDCB_XLSTemplate', ''),
+    ('DLP_INCIDENT_SCHEDULED_SUMMARY', 'IDCB_UserScope', 'All'),
+    ('DLP_INCIDENT_SCHEDULED_SUMMARY', 'IDCB_LastNotification', '2000-01-01 00:00:00');
+
+CREATE TABLE tb_DLP_NotificationRecipient (
+    UserGuid            varchar(36)  NOT NULL,
+    DomainAccount       varchar(256) NOT NULL,
+    IsComplianceOfficer int          NOT NULL DEFAULT 0,
+    IsIncidentReviewer  int          NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tb_DLP_NotificationJob (
+    JobID2              serial       PRIMARY KEY,
+    UserGuid            varchar(36)  NOT NULL,
+    DomainAccount       varchar(256) NOT NULL,
+    IsComplianceOfficer int          NOT NULL,
+    IsIncidentReviewer  int          NOT NULL,
+    CreateTime          timestamp    NOT NULL DEFAULT LOCALTIMESTAMP,
+    Status              int          NOT NULL DEFAULT 0,
+    FileName            varchar(512) NULL
+);
+
+CREATE FUNCTION fn_DLP_Setting(field text) RETURNS text AS $$
+    SELECT SettingValue FROM tb_EventCenterSetting WHERE Event_ID = 'DLP_INCIDENT_SCHEDULED_SUMMARY' AND SettingField = field;
+$$ LANGUAGE sql;
+
+-- One row: TriggerAttachmentProcess 0 (not due), 1 (csv) or 2 (xls). When due, one export job a recipient.
+CREATE FUNCTION sp_DLP_ScheduledIncidentNotification()
+RETURNS TABLE (TriggerAttachmentProcess int, DurationStart varchar, DurationEnd varchar, DLPUserScope varchar, XLSTemplateFile varchar) AS $$
+DECLARE last timestamp := fn_DLP_Setting('IDCB_LastNotification')::timestamp;
+        due boolean := fn_DLP_Setting('IDCB_Enable') = '1'
+                       AND LOCALTIMESTAMP >= last + fn_DLP_Setting('IDCB_IntervalInHours')::int * interval '1 hour';
+BEGIN
+    IF due THEN
+        INSERT INTO tb_DLP_NotificationJob (UserGuid, DomainAccount, IsComplianceOfficer, IsIncidentReviewer)
+            SELECT r.UserGuid, r.DomainAccount, r.IsComplianceOfficer, r.IsIncidentReviewer FROM tb_DLP_NotificationRecipient r;
+    END IF;
+    RETURN QUERY SELECT CASE WHEN due THEN fn_DLP_Setting('IDCB_Format')::int ELSE 0 END,
+                        to_char(last, 'YYYY-MM-DD HH24:MI:SS')::varchar, to_char(LOCALTIMESTAMP, 'YYYY-MM-DD HH24:MI:SS')::varchar,
+                        fn_DLP_Setting('IDCB_UserScope')::varchar, fn_DLP_Setting('IDCB_XLSTemplate')::varchar;
+END $$ LANGUAGE plpgsql;
+
+CREATE FUNCTION fn_DLP_GetLogExportingList()
+RETURNS TABLE (JobID2 int, UserGuid varchar, DomainAccount varchar, IsComplianceOfficer int, IsIncidentReviewer int) AS $$
+    SELECT j.JobID2, j.UserGuid, j.DomainAccount, j.IsComplianceOfficer, j.IsIncidentReviewer
+    FROM tb_DLP_NotificationJob j WHERE j.Status = 0 ORDER BY j.IsComplianceOfficer DESC, j.JobID2;
+$$ LANGUAGE sql;
+
+CREATE FUNCTION sp_DLP_UpdateNotificationStatus(JobID2 text, FileName text, Status int) RETURNS void AS $$
+    UPDATE tb_DLP_NotificationJob j SET Status = sp_DLP_UpdateNotificationStatus.Status, FileName = sp_DLP_UpdateNotificationStatus.FileName
+    WHERE j.JobID2 = sp_DLP_UpdateNotificationStatus.JobID2::int;
+$$ LANGUAGE sql;
+
+-- DDEI (Deep Discovery Email Inspector) notifications waiting for their export (the jobs' column names
+-- are quoted: the exporter sends them as they are spelled)
+CREATE TABLE tb_DDEI_NotificationJob (
+    JobID2       serial       PRIMARY KEY,
+    EventID      varchar(256) NOT NULL,
+    Sender       varchar(450) NULL,
+    Recipient    varchar(450) NULL,
+    Subject      varchar(1024) NULL,
+    ThreatName   varchar(256) NULL,
+    DetectedTime timestamp    NULL,
+    Status       int          NOT NULL DEFAULT 0,
+    FileName     varchar(512) NULL
+);
+
+CREATE FUNCTION fn_DDEI_PendingJobs(event text)
+RETURNS TABLE ("JobID2" int, "Sender" varchar, "Recipient" varchar, "Subject" varchar, "ThreatName" varchar, "DetectedTime" varchar) AS $$
+    SELECT j.JobID2, j.Sender, j.Recipient, j.Subject, j.ThreatName, to_char(j.DetectedTime, 'YYYY-MM-DD HH24:MI:SS')::varchar
+    FROM tb_DDEI_NotificationJob j WHERE j.EventID = event AND j.Status = 0 ORDER BY j.JobID2;
+$$ LANGUAGE sql;
+
+CREATE FUNCTION sp_DDEI_ThreatEmailMessageNotification()
+RETURNS TABLE ("JobID2" int, "Sender" varchar, "Recipient" varchar, "Subject" varchar, "ThreatName" varchar, "DetectedTime" varchar) AS $$
+    SELECT * FROM fn_DDEI_PendingJobs('EMAIL_MESSAGES_WITH_THREATS');
+$$ LANGUAGE sql;
+
+CREATE FUNCTION sp_DDEI_ThreatSentToWatchlistNotification()
+RETURNS TABLE ("JobID2" int, "Sender" varchar, "Recipient" varchar, "Subject" varchar, "ThreatName" varchar, "DetectedTime" varchar) AS $$
+    SELECT * FROM fn_DDEI_PendingJobs('THREAT_SENT_TO_WATCHLIST');
+$$ LANGUAGE sql;
+
+CREATE FUNCTION sp_DDEI_UpdateNotificationStatus(JobID2 text, FileName text, Status int, EventID text) RETURNS void AS $$
+    UPDATE tb_DDEI_NotificationJob j SET Status = sp_DDEI_UpdateNotificationStatus.Status, FileName = sp_DDEI_UpdateNotificationStatus.FileName
+    WHERE j.JobID2 = sp_DDEI_UpdateNotificationStatus.JobID2::int AND j.EventID = sp_DDEI_UpdateNotificationStatus.EventID;
+$$ LANGUAGE sql;
+
+-- C&C detections enriched by the TMIA engine (SLF_Status: 0 unprocessed, 1 in DB, 2 not found,
+-- 3 invalid destination, 4 JSON error, 5 engine error)
+CREATE TABLE tb_CnCDetection (
+    ID                         serial        PRIMARY KEY,
+    CnCDestination             varchar(1024) NULL,
+    SLF_CCCA_DestinationFormat int           NULL,
+    SLF_Status                 int           NOT NULL DEFAULT 0,
+    SLF_FirstSeen              timestamp     NULL,
+    SLF_LastSeen               timestamp     NULL,
+    CnCGroups                  varchar(1024) NULL,
+    SLF_CnCServer_Country      varchar(128)  NULL,
+    SLF_CnCServer_City         varchar(128)  NULL,
+    MalwareFamilies            varchar(1024) NULL
+);
+
+CREATE TABLE tb_journalcheckpoint (
+    name      varchar(128) NOT NULL,
+    watermark int          NOT NULL,
+    lutontmcm timestamp    NULL
+);
+INSERT INTO tb_journalcheckpoint VALUES ('tb_CnCDetection_TMIA', 0, NULL);
+
+-- Detections past the watermark not processed yet; after a new pattern also those not found before.
+CREATE FUNCTION sp_CnC_GetUnProcessedCnCDecetionLog(iNewPattern int DEFAULT 0) RETURNS SETOF tb_CnCDetection AS $$
+    SELECT * FROM tb_CnCDetection d
+    WHERE (d.SLF_Status = 0 AND d.ID > (SELECT watermark FROM tb_journalcheckpoint WHERE name = 'tb_CnCDetection_TMIA'))
+       OR (iNewPattern = 1 AND d.SLF_Status IN (0, 2))
+    ORDER BY d.ID;
+$$ LANGUAGE sql;
+
+CREATE TABLE tb_Inventory_Security_To_User_CnCLog_Tmp (
+    ID                         serial        PRIMARY KEY,
+    CnCDestination             varchar(1024) NULL,
+    SLF_CCCA_DestinationFormat int           NULL,
+    isAPT                      smallint      NOT NULL DEFAULT 0
+);
+
+-- Threat intelligence from CSV files: archived data sources once each, the current ones in Tmp
+CREATE TABLE tb_ThreatIntelligenceDataSource (
+    ID   serial       PRIMARY KEY,
+    Name varchar(254) NOT NULL UNIQUE
+);
+
+CREATE TABLE tb_ThreatIntelligenceInfo (
+    DetectionName             varchar(256) NULL,
+    OverallRiskRating         varchar(32)  NULL,
+    DamagePotential           varchar(32)  NULL,
+    DistributionPotential     varchar(32)  NULL,
+    InformationExposureRating varchar(32)  NULL,
+    ReportedInfection         varchar(32)  NULL,
+    Type                      smallint     NOT NULL,
+    DataSource                int          NOT NULL,
+    LastUpdateTime            timestamp    NULL
+);
+
+CREATE TABLE tb_ThreatIntelligenceInfoTmp (LIKE tb_ThreatIntelligenceInfo);
+
+CREATE FUNCTION sp_ThreatIntelligence_InsertDataSource(DataSourceName varchar) RETURNS TABLE (ID int) AS $$
+    INSERT INTO tb_ThreatIntelligenceDataSource (Name) VALUES (DataSourceName) ON CONFLICT (Name) DO NOTHING;
+    SELECT s.ID FROM tb_ThreatIntelligenceDataSource s WHERE s.Name = DataSourceName;
+$$ LANGUAGE sql;
+
+-- Licences: activation codes of managed products and what their profiles say
+CREATE TABLE tb_EntityPRInfo (
+    EI_AC        varchar(64)   NOT NULL,
+    EI_PRProfile varchar(4096) NOT NULL DEFAULT '',
+    EI_PRState   int           NULL
+);
+
+CREATE TABLE tb_ACInfo (
+    AC          varchar(64)   NOT NULL,
+    ProductCode varchar(64)   NULL,
+    APName      varchar(256)  NULL,
+    OSVersion   varchar(64)   NULL,
+    Profile     varchar(4096) NULL,
+    Status      int           NULL,
+    ExpiredDate timestamp     NULL,
+    VersionType smallint      NULL,
+    SeatCount   int           NULL,
+    Note        varchar(1024) NULL
+);
+
+CREATE FUNCTION sp_UpdateACInfo(AC text, ProductCode text, APName text, OSVersion text, Profile text, Status int,
+                                ExpiredDate timestamp, VersionType smallint, SeatCount int, Note text) RETURNS void AS $$
+    DELETE FROM tb_ACInfo a WHERE a.AC = sp_UpdateACInfo.AC;
+    INSERT INTO tb_ACInfo VALUES (AC, ProductCode, APName, OSVersion, Profile, Status, ExpiredDate, VersionType, SeatCount, Note);
+$$ LANGUAGE sql;
+
+-- BIF (product usage feedback): accounts, weekly usage counters, critical events, the proxy
+CREATE TABLE tb_Account (
+    GUID     varchar(36)  NOT NULL,
+    Name     varchar(256) NOT NULL,
+    TYPE     int          NOT NULL,
+    CATEGORY int          NOT NULL
+);
+
+CREATE TABLE tb_BifWeeklyInfo (
+    Category varchar(32)  NOT NULL,
+    Name     varchar(256) NOT NULL,
+    Count    int          NOT NULL
+);
+
+CREATE TABLE tb_CriticalEvent (
+    EventName      varchar(256) NOT NULL,
+    UserName       varchar(256) NOT NULL,
+    IsCriticalUser boolean      NOT NULL,
+    EventTime      timestamp    NOT NULL
+);
+
+CREATE TABLE tb_SCOProxySetting (
+    Type        int          NOT NULL,
+    ProxyEnable int          NOT NULL DEFAULT 0,
+    Host        varchar(256) NULL,
+    Port        int          NULL,
+    Protocol    varchar(16)  NULL,
+    UserName    varchar(256) NULL,
+    Password    varchar(1024) NULL
+);
+INSERT INTO tb_SCOProxySetting (Type, ProxyEnable, Host, Port, Protocol, UserName, Password) VALUES (1, 0, '', 0, 'http', '', '');
+
+CREATE FUNCTION fn_QuerySeatCountXml(cmACs text) RETURNS text AS $$
+    SELECT '<pr><products><product Name="CALLEDOR"><ACs>'
+        || coalesce(string_agg(format('<AC Key="%s" Seats="%s"/>', k.code, coalesce((SELECT max(a.SeatCount) FROM tb_ACInfo a WHERE a.AC = k.code), 0)), ''), '')
+        || '</ACs></product></products></pr>'
+    FROM unnest(string_to_array(nullif(cmACs, ''), ',')) AS k(code);
+$$ LANGUAGE sql;
+
+CREATE FUNCTION fn_QueryBifCategory(wanted text) RETURNS text AS $$
+    SELECT format('<%sInfo>', wanted)
+        || coalesce(string_agg(format('<Item Name="%s" Count="%s"/>', replace(Name, '"', '&quot;'), Count), '' ORDER BY Name), '')
+        || format('</%sInfo>', wanted)
+    FROM tb_BifWeeklyInfo WHERE Category = wanted;
+$$ LANGUAGE sql;
+
+CREATE FUNCTION sp_QueryBifAdhocQueryInfo() RETURNS text AS $$ SELECT fn_QueryBifCategory('AdhocQuery') $$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifSOInfo() RETURNS text AS $$ SELECT fn_QueryBifCategory('SO') $$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifDirectoryInfo() RETURNS text AS $$ SELECT fn_QueryBifCategory('Directory') $$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifLogInfo() RETURNS text AS $$ SELECT fn_QueryBifCategory('Log') $$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifPolicyInfo() RETURNS text AS $$ SELECT fn_QueryBifCategory('Policy') $$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifReportInfo() RETURNS text AS $$ SELECT fn_QueryBifCategory('Report') $$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifWidgetInfo() RETURNS text AS $$ SELECT fn_QueryBifCategory('Widget') $$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifAdminInfo() RETURNS text AS $$
+    SELECT format('<AdminInfo Accounts="%s"/>', count(*)) FROM tb_Account;
+$$ LANGUAGE sql;
+CREATE FUNCTION sp_QueryBifAccountInfo() RETURNS text AS $$
+    SELECT '<AccountInfo>' || coalesce(string_agg(format('<Type Value="%s" Count="%s"/>', t, n), '' ORDER BY t), '') || '</AccountInfo>'
+    FROM (SELECT TYPE AS t, count(*) AS n FROM tb_Account GROUP BY TYPE) c;
+$$ LANGUAGE sql;
+
+CREATE FUNCTION sp_PurgeBifWeeklyInfo() RETURNS void AS $$ DELETE FROM tb_BifWeeklyInfo $$ LANGUAGE sql;
+
+CREATE FUNCTION sp_QuerySystemConfiguration(Name varchar) RETURNS text AS $$
+    SELECT c.Value FROM tb_SystemConfiguration c WHERE c.Name = sp_QuerySystemConfiguration.Name LIMIT 1;
+$$ LANGUAGE sql;
+
+-- The database server: version ("<product> <version> - <details>"), edition, on this machine or not.
+CREATE FUNCTION sp_GetSQLSystemInfo() RETURNS TABLE (ProductVersion text, Edition text, IsSameMachine boolean) AS $$
+    SELECT 'PostgreSQL ' || split_part(current_setting('server_version'), ' ', 1) || ' - ' || version(), 'PostgreSQL',
+           coalesce(inet_server_addr() <<= '127.0.0.0/8'::inet OR inet_server_addr() = '::1'::inet, true);
+$$ LANGUAGE sql;
+
+-- Critical events of the day range up to EndTime: users counted by critical or other.
+CREATE FUNCTION sp_UI_CriticalEvents_widget(UserGuid text, EndTime timestamp, DayRange int, OUT SummaryResult text) AS $$
+    SELECT '<CriticalEvents>' || coalesce(string_agg(format('<Event EventName="%s" CriticalUserCount="%s" OtherUserCount="%s"/>',
+                                                            replace(replace(EventName, '&', '&amp;'), '"', '&quot;'), critical, other), '' ORDER BY EventName), '')
+        || '</CriticalEvents>'
+    FROM (SELECT EventName, count(DISTINCT UserName) FILTER (WHERE IsCriticalUser) AS critical,
+                 count(DISTINCT UserName) FILTER (WHERE NOT IsCriticalUser) AS other
+          FROM tb_CriticalEvent
+          WHERE EventTime > EndTime + interval '1 day' - DayRange * interval '1 day' AND EventTime <= EndTime + interval '1 day'
+          GROUP BY EventName) e;
+$$ LANGUAGE sql;

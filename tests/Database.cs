@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using AlmeZo.CALLEDOR.LogProcessor;
 using AlmeZo.CALLEDOR.Utilities.DB;
+using CALLEDOR.Stubs.Hosts;
 using Xunit;
 using Sql = LogProcessor::System.Data.SqlClient;
 using Mq = LogProcessor::System.Messaging;
@@ -19,6 +20,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
         public Database()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
+            Hosts = new HostServer("http://localhost:18080/", AppDomain.CurrentDomain.BaseDirectory, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportTmp"));
             string queues = Path.Combine(Path.GetTempPath(), "calledor-test-queues-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("CALLEDOR_MSMQ_ROOT", queues);
             CALLEDORInfo.SetGUID("0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0");
@@ -32,6 +35,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
                 queue.Send(new Mq.Message { Label = label, BodyStream = new MemoryStream(body) });
             }
         }
+
+        /// <summary>The OfficeScan, Deep Security, web console and BIF stand-ins (stubs/hosts), as the run folder's settings name them.</summary>
+        public static HostServer Hosts { get; private set; }
 
         public static TmConnectionPool Pool
         {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using AlmeZo.CALLEDOR.LogProcessor.OfflineBatch;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
-using CALLEDOR.Stubs.Hosts;
 using Xunit;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.Tests
@@ -15,15 +14,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
     public class DirectorySyncTests
     {
         const string CorpAdmin = "CORP\\administrator";
-        static readonly object s_hostLock = new object();
-        static HostServer s_hosts;
 
         public DirectorySyncTests()
         {
-            lock (s_hostLock)
-            {
-                if (s_hosts == null) s_hosts = new HostServer("http://localhost:18080/", AppDomain.CurrentDomain.BaseDirectory);
-            }
             Database.Execute("truncate tb_ADServiceSetting, tb_AD_UserSyncJournal, tb_ADComputerOfOSCE, tb_ADComputerOfDSM, tb_SystemEventLog, tb_NotificationGroupMember; " +
                              "select sp_AD_CleanTables(); update tb_AD_TableInUse set InUse = 'B'; select sp_AD_CleanTables(); update tb_AD_TableInUse set InUse = 'A'");
             using (var conn = Database.Pool.GetConnection())

@@ -26,9 +26,19 @@ namespace System.Data.SqlClient
         {
             using (SqlDataReader r = SelectCommand.ExecuteReader())
             {
-                int before = dataTable.Rows.Count;
-                dataTable.Load(r);
-                return dataTable.Rows.Count - before;
+                // As SQL Server's adapter: missing columns are added by name and type only; rows arrive unchanged.
+                DataColumn[] columns = Enumerable.Range(0, r.FieldCount)
+                    .Select(i => dataTable.Columns[r.GetName(i)] ?? dataTable.Columns.Add(r.GetName(i), r.GetFieldType(i))).ToArray();
+                int count = 0;
+                while (r.Read())
+                {
+                    DataRow row = dataTable.NewRow();
+                    for (int i = 0; i < columns.Length; i++) row[columns[i]] = r.GetValue(i);
+                    dataTable.Rows.Add(row);
+                    row.AcceptChanges();
+                    count++;
+                }
+                return count;
             }
         }
 

@@ -1,6 +1,9 @@
 // Stand-in for the servers LogProcessor talks to over HTTP: an OfficeScan server's console API and a
-// Deep Security Manager's web service, answering from hosts.json. A wrong password is refused (401).
-// Run: mono Hosts.exe [http://localhost:18080/] [folder of hosts.json]
+// Deep Security Manager's web service, answering from hosts.json (a wrong password is refused, 401);
+// the web console's export page, which writes the export file into the export folder and answers
+// __CALLEDOR_EXPORT_SUCCESS__<file>; and the BIF feedback receiver, which appends each POST body as
+// one line to bif-received.log in the data folder.
+// Run: mono Hosts.exe [http://localhost:18080/] [folder of hosts.json] [export folder]
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -20,20 +23,26 @@ namespace CALLEDOR.Stubs.Hosts
         private readonly HttpListener m_listener = new HttpListener();
         private readonly JObject m_data;
         private readonly HashSet<string> m_sessions = new HashSet<string>();
+        private readonly string m_dataFolder;
+        private readonly string m_exportFolder;
+        private int m_exports;
 
         public static void Main(string[] args)
         {
             string prefix = args.Length > 0 ? args[0] : "http://localhost:18080/";
             string folder = args.Length > 1 ? args[1] : AppDomain.CurrentDomain.BaseDirectory;
-            using (HostServer server = new HostServer(prefix, folder))
+            string exportFolder = args.Length > 2 ? args[2] : Path.Combine(folder, "ExportTmp");
+            using (HostServer server = new HostServer(prefix, folder, exportFolder))
             {
                 Console.WriteLine("Hosts listening on " + prefix);
                 Thread.Sleep(Timeout.Infinite);
             }
         }
 
-        public HostServer(string prefix, string dataFolder)
+        public HostServer(string prefix, string dataFolder, string exportFolder)
         {
+            m_dataFolder = dataFolder;
+            m_exportFolder = exportFolder;
             m_data = JObject.Parse(File.ReadAllText(Path.Combine(dataFolder, "hosts.json")));
             m_listener.Prefixes.Add(prefix);
             m_listener.Start();
@@ -98,6 +107,11 @@ namespace CALLEDOR.Stubs.Hosts
                     return Session(query["session"], ref status) ? JsonConvert.SerializeObject(((JObject)osce["domains"]).Properties().Select(p => p.Name)) : null;
                 case "GET /officescan/console/clients":
                     return Session(query["session"], ref status) ? (osce["domains"][query["domain"]] ?? new JArray()).ToString() : null;
+                case "GET /Webapp/AdHocQuery/AdHocQuery_Processor.aspx":
+                    return Export(query);
+                case "POST /bif/feedback":
+                    lock (m_data) File.AppendAllText(Path.Combine(m_dataFolder, "bif-received.log"), request + "\n");
+                    return "OK";
                 case "POST /rest/authentication/login":
                     JObject login = JObject.Parse(request);
                     return Logon(dsm, (string)login["userName"], (string)login["password"], ref status, s => s);
@@ -107,6 +121,18 @@ namespace CALLEDOR.Stubs.Hosts
                     status = 404;
                     return "Not found: " + method + " " + path;
             }
+        }
+
+        /// <summary>Writes the export the request asks for (its parameters, one per line) and names the file.</summary>
+        private string Export(NameValueCollection query)
+        {
+            string action = query["Action"];
+            if (action != "SummarytoExportDLP" && action != "SummaryToExportDDEI") return "Unknown action: " + action;
+            string extension = action == "SummarytoExportDLP" ? (query["Format"] ?? "csv") : "json";
+            string file = string.Format("{0}_{1:yyyyMMddHHmmss}_{2}.{3}", action, DateTime.Now, Interlocked.Increment(ref m_exports), extension);
+            Directory.CreateDirectory(m_exportFolder);
+            File.WriteAllLines(Path.Combine(m_exportFolder, file), query.AllKeys.Select(k => k + "=" + query[k]));
+            return "__CALLEDOR_EXPORT_SUCCESS__" + file;
         }
 
         private string Logon(JObject server, string user, string password, ref int status, Func<string, string> answer)

@@ -12,7 +12,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using AlmeZo.CALLEDOR.Utilities.ADService;
 using System.Web;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch

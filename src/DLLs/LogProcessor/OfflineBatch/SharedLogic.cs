@@ -112,7 +112,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
         SLF_CCCA_DEST_FORMAT_IP_DOMAIN_PORT,
         SLF_CCCA_DEST_FORMAT_URL,
         SLF_CCCA_DEST_FORMAT_EMAIL,
-        SLF_CCCA_DEST_INVALID
+        SLF_CCCA_DEST_INVALID,
+        SLF_CCCA_DEST_FORMAT_UNKNOW = SLF_CCCA_DEST_FORMAT_IP_DOMAIN,  // an IP or domain not told apart
+        CCCA_DEST_MAX = SLF_CCCA_DEST_INVALID                          // first value that is no destination format
     }
 
     #endregion

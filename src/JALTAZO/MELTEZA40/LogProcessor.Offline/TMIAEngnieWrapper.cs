@@ -94,6 +94,18 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
     public class TMIAEngineWrapper
     {
+        /// <summary>Log levels the engine passes to the log callbacks.</summary>
+        public enum enLOG_LEVEL { enLOG_LEVEL_VERBOSE = 0, enLOG_LEVEL_INFO, enLOG_LEVEL_WARNING, enLOG_LEVEL_ERROR, enLOG_LEVEL_CRITICAL }
+
+        /// <summary>Results of ImportPattern() and LookUp(), in TMIAErrorCode numbering.</summary>
+        public enum enErrCode
+        {
+            TMIA_ER_SUCC = TMIAErrorCode.TMIA_SUCCESS,
+            TMIA_W_NO_RESULT = TMIAErrorCode.TMIA_ERR_DB_REC_NOT_FOUND,
+            TMIA_ER_INVALID_DATA = TMIAErrorCode.TMIA_ERR_DB_INVALID_KEY_FORMAT,
+            TMIaErrPtnEngMismatched = TMIAErrorCode.TMIA_ERR_PTN_NO_NEED_UPDATE,
+        }
+
         #region WindowsAPI
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]

@@ -10,7 +10,6 @@ using System.Web;
 using log4net;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using AlmeZo.CALLEDOR.Utilities;
-using AlmeZo.CALLEDOR.Utilities.CommonTask;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
 using System.Collections.Generic;

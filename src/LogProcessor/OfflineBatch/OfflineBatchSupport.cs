@@ -1,0 +1,22 @@
+namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
+{
+    /// <summary>tb_CnCDetection.SLF_Status after a TMIA lookup (TMIA_LookUpStatus numbering).</summary>
+    public static class CnC_STATUS
+    {
+        public const int CnC_STATUS_IN_DB = (int)TMIA_LookUpStatus.STATUS_OK;
+        public const int CnC_STATUS_PKG_NOT_FOUND = (int)TMIA_LookUpStatus.STATUS_NO_RESULT;
+        public const int CnC_STATUS_INVALID_DEST_TYPE = (int)TMIA_LookUpStatus.STATUS_INVALID_KEY;
+        public const int CnC_STATUS_INVALID_JSON_FORMAT = (int)TMIA_LookUpStatus.STATUS_JSON_ERROR;
+        public const int CnC_STATUS_ENGINE_QUERY_FAILED = (int)TMIA_LookUpStatus.STATUS_ENGINE_ERROR;
+    }
+
+    public static class HFT
+    {
+        /// <summary>What the TMIA engine's log callback returns.</summary>
+        public enum CB_TMIA
+        {
+            enCB_SUCCESS = 0,
+            enCB_FAILED = -1,
+        }
+    }
+}
