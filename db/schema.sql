@@ -576,3 +576,20 @@ CREATE FUNCTION sp_UI_CriticalEvents_widget(UserGuid text, EndTime timestamp, Da
           WHERE EventTime > EndTime + interval '1 day' - DayRange * interval '1 day' AND EventTime <= EndTime + interval '1 day'
           GROUP BY EventName) e;
 $$ LANGUAGE sql;
+
+-- Start-up: this server's identity, the localized names of IDs, the plug-in menu list
+CREATE TABLE tb_SystemInfo (SYS_SystemID varchar(36) NOT NULL);
+INSERT INTO tb_SystemInfo VALUES (upper(gen_random_uuid()::text));
+
+CREATE TABLE L10nCALLEDOR (
+    ID          varchar(64)   NOT NULL,
+    Category    varchar(64)   NOT NULL,
+    Language    varchar(10)   NOT NULL,
+    DisplayName varchar(1024) NOT NULL
+);
+
+CREATE TABLE tb_PlugInMenuList (
+    SortOrder int           NOT NULL,
+    MenuName  varchar(256)  NOT NULL,
+    MenuURL   varchar(1024) NOT NULL
+);

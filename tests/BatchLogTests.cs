@@ -29,6 +29,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
         /// <summary>Sends the messages to CALLEDOR_log15Queue and runs the reader and dispatcher as Program.Main joins them, until the batch is written.</summary>
         static void Process(params Mcp[] logs)
         {
+            AlmeZo.CALLEDOR.Utilities.TMUFEWrapper.TM_UrlFilter_Wrapper.InitTMUFE();
             CALLEDORQueueInfo info = new CALLEDORQueueInfo(LogMetaFile);
             foreach (CALLEDORQueue q in info.BatchQueues) q.Open(true);
             CALLEDORQueue logQueue = info.BatchQueues.Single(q => q.QueueName == "CALLEDOR_log15Queue");

@@ -6,13 +6,10 @@ using System.Text;
 using System.Messaging;
 using System.Runtime.InteropServices;
 using System.Management;
-using System.DirectoryServices.ActiveDirectory;
 using System.IO;
-using AlmeZo.Utilities.MCPLib;
 
 using AlmeZo.CALLEDOR.Utilities;
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.CALLEDOR.Utilities.DDM.Config;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 
 namespace AlmeZo.CALLEDOR.LogProcessor
@@ -196,7 +193,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 				CreateBIFScheduleTask(connPool, jobEngine);
 
                 // TMUFE init
-                CALLEDOR.Utilities.TMUFEWrapper.InitTMUFE();
+                CALLEDOR.Utilities.TMUFEWrapper.TM_UrlFilter_Wrapper.InitTMUFE();
 
 				LogProcessor.OfflineBatch.Throttle.SetQueues(tqInfo.BatchQueues, tqInfo.NonBatchQueues);
                 int throttleLimit = int.Parse(CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "OfflineBatchThrottleLimit", 100000).ToString());
@@ -305,7 +302,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 					q.MessageQueue.ReceiveCompleted -= mqOneByOneDispatcher.OnMessageReceived;
 				}
 
-                CALLEDOR.Utilities.TMUFEWrapper.UninitTMUFE();
+                CALLEDOR.Utilities.TMUFEWrapper.TM_UrlFilter_Wrapper.UninitTMUFE();
 			}
 			catch (Exception ex)
 			{

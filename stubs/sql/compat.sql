@@ -31,3 +31,4 @@ CREATE OR REPLACE VIEW public.syslanguages AS
     SELECT 0 AS langid, 'us_english'::varchar AS name, 'English'::varchar AS alias, 'mdy'::varchar AS dateformat;
 CREATE OR REPLACE VIEW public.sysconfigures AS
     SELECT 0 AS value, 'default language'::varchar AS comment;
+GRANT SELECT ON public.syslanguages, public.sysconfigures TO PUBLIC;

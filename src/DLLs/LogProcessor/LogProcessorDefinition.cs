@@ -100,6 +100,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
         , _AbnormalStatus = -3
         , _AbnormalCmd = -4
         ,_Terminated = -5
+        ,_Successed_KeyNode_Exists = 3
     }
     public enum LogType
     {

@@ -1,3 +1,5 @@
+using AlmeZo.CALLEDOR.Utilities.DB;
+
 namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 {
     /// <summary>tb_CnCDetection.SLF_Status after a TMIA lookup (TMIA_LookUpStatus numbering).</summary>
@@ -18,5 +20,29 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             enCB_SUCCESS = 0,
             enCB_FAILED = -1,
         }
+    }
+
+    /// <summary>DDI (Deep Discovery Inspector) notifications: only their connection pool is set here.</summary>
+    public class DDINotification
+    {
+        private static IConnectionPool m_dbConnPool;
+
+        public static void SetConnectionPool(TmConnectionPool connPool) { m_dbConnPool = connPool; }
+    }
+
+    /// <summary>Deployment of suspicious objects: only its connection pool is set here.</summary>
+    public class DeploySuspiciousObject
+    {
+        private static IConnectionPool m_dbConnPool;
+
+        public static void SetConnectionPool(TmConnectionPool connPool) { m_dbConnPool = connPool; }
+    }
+
+    /// <summary>Tagging of third-party information: only its connection pool is set here.</summary>
+    public class Tag3rdPartyInformation
+    {
+        private static IConnectionPool m_dbConnPool;
+
+        public static void SetConnectionPool(TmConnectionPool connPool) { m_dbConnPool = connPool; }
     }
 }
