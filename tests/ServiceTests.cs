@@ -39,7 +39,15 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
             info.EnvironmentVariables["CALLEDOR_MSMQ_ROOT"] = queues;
             Process process = Process.Start(info);
-            Until(() => File.Exists(Path.Combine(Folder, "LogProcessorPort.txt")) && Database.Rows("select * from L10nCALLEDOR").Count > 0, "the program did not start");
+            try
+            {
+                Until(() => File.Exists(Path.Combine(Folder, "LogProcessorPort.txt")) && Database.Rows("select * from L10nCALLEDOR").Count > 0, "the program did not start");
+            }
+            catch
+            {
+                process.Kill();
+                throw;
+            }
             return process;
         }
 
