@@ -7,7 +7,6 @@ using System.Threading;
 using AlmeZo.CALLEDOR.LogProcessor.JobEngine;
 using AlmeZo.CALLEDOR.LogProcessor.OfflineBatch;
 using AlmeZo.CALLEDOR.Utilities.DB;
-using Microsoft.Win32;
 using Xunit;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.Tests
@@ -74,7 +73,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             string osce = Path.Combine(Path.GetTempPath(), "calledor-osce-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(osce, "Private"));
             File.WriteAllText(Path.Combine(osce, "Private", "ofcserver.ini"), "[SERVER_HOSTINFO]\nServerID=6F9619FF-8B86-D011-B42D-00C04FC964FF\n");
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\AlmeZo\OfficeScan\service\information", "Local_Path", osce);
+            // The OfficeScan server's registry value, as its setup leaves it (Mono's registry of the run folder).
+            string key = Path.Combine(Folder, "registry/LocalMachine/software/almezo/officescan/service/information");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"Local_Path\" type=\"string\">" + osce + "</value></values>");
             string postOut = Path.Combine(osce, "post.out");
             File.WriteAllText(Path.Combine(Folder, "PostInstallation.xml"),
                 "<PostInstallation><Command DelayInSec=\"1\" Status=\"pending\">echo ran &gt;&gt; " + postOut + "</Command></PostInstallation>");
