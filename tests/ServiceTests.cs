@@ -87,10 +87,12 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             Process process = Start(queues);
             try
             {
-                Assert.Equal(process.Id, (Ipc(3)[2] << 24) | (Ipc(3)[3] << 16) | (Ipc(3)[4] << 8) | Ipc(3)[5]);
-                Assert.Equal(new object[] { 0x3f, 6, 6 }, new object[] {
-                    Database.Rows("select value from tb_SystemConfiguration where name = 'm_LocalOSCEGuid'").Single()[0].ToString().Length > 0 ? 0x3f : 0,
-                    Database.Rows("select * from L10nCALLEDOR").Count, Database.Rows("select * from tb_DataLossPreventionComplianceTemplate").Count });
+                byte[] ping = Ipc(3);
+                Assert.Equal(new byte[] { 0, 4 }, ping.Take(2));
+                Assert.Equal(process.Id, (ping[2] << 24) | (ping[3] << 16) | (ping[4] << 8) | ping[5]);
+                Assert.Equal("6F9619FF8B86-D011B42D-00C0-4FC9-64FF", Database.Rows("select value from tb_SystemConfiguration where name = 'm_LocalOSCEGuid'").Single()[0]);
+                Assert.Equal(6, Database.Rows("select * from L10nCALLEDOR").Count);
+                Assert.Equal(6, Database.Rows("select * from tb_DataLossPreventionComplianceTemplate").Count);
 
                 string previous = Environment.GetEnvironmentVariable("CALLEDOR_MSMQ_ROOT");
                 Environment.SetEnvironmentVariable("CALLEDOR_MSMQ_ROOT", queues);
@@ -118,7 +120,6 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
                 File.WriteAllText(dlpClc, shippedClc);
                 File.Delete(Path.Combine(Folder, "PostInstallation.xml"));
             }
-            Assert.Equal("6F9619FF8B86-D011B42D-00C0-4FC9-64FF", Database.Rows("select value from tb_SystemConfiguration where name = 'm_LocalOSCEGuid'").Single()[0]);
         }
 
         [Fact]

@@ -208,7 +208,7 @@ namespace System.Data.SqlClient
         private static object ConvertTo(object value, Type type)
         {
             if (type.IsInstanceOfType(value)) return value;
-            if (type == typeof(bool) && value is string) return (string)value == "1" || (string)value != "0" && bool.Parse((string)value);
+            if (type == typeof(bool) && value is string) return SqlParameter.ToBoolean((string)value);
             if (type == typeof(Guid)) return new Guid(value.ToString());
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }

@@ -99,7 +99,7 @@ namespace System.Data.SqlClient
                     case NpgsqlDbType.Bigint: return Convert.ToInt64(v, c);
                     case NpgsqlDbType.Integer: return Convert.ToInt32(v, c);
                     case NpgsqlDbType.Smallint: return Convert.ToInt16(v, c);
-                    case NpgsqlDbType.Boolean: return v is string ? ((string)v == "1" || (string)v != "0" && bool.Parse((string)v)) : Convert.ToBoolean(v, c);
+                    case NpgsqlDbType.Boolean: return v is string ? ToBoolean((string)v) : Convert.ToBoolean(v, c);
                     case NpgsqlDbType.Double: return Convert.ToDouble(v, c);
                     case NpgsqlDbType.Real: return Convert.ToSingle(v, c);
                     case NpgsqlDbType.Numeric: return Convert.ToDecimal(v, c);
@@ -112,6 +112,12 @@ namespace System.Data.SqlClient
                         return Size > 0 && s.Length > Size ? s.Substring(0, Size) : s;
                 }
             }
+        }
+
+        /// <summary>A bit given as text: "1", "0", "True" or "False".</summary>
+        internal static bool ToBoolean(string text)
+        {
+            return text == "1" || text != "0" && bool.Parse(text);
         }
     }
 

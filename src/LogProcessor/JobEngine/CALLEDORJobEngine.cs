@@ -14,7 +14,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.JobEngine
     /// <summary>
     /// Runs the scheduled offline-batch jobs: those of the schedule file (JobSchedule.xml, Job elements with
     /// Name, Method "Namespace::Class.Method", StartTime HH:mm[:ss] and IntervalMinutes or IntervalDays) and
-    /// those added through JobInfo. A job's class is created by reflection on the given assembly.
+    /// those added through JobInfo. A job's class is created by reflection on the given assembly; the job
+    /// classes have their connection pool already (SetConnectionPool), or get it as a job argument.
     /// </summary>
     public class CALLEDORJobEngine
     {
@@ -28,15 +29,12 @@ namespace AlmeZo.CALLEDOR.LogProcessor.JobEngine
         public CALLEDORJobEngine(string scheduleJobSetting, TmConnectionPool connPool, Assembly assembly, ILog logger)
         {
             m_scheduleFile = scheduleJobSetting;
-            ConnectionPool = connPool;
             m_assembly = assembly;
             m_logger = logger;
             JobInfo = new CALLEDORJobInfo(this);
         }
 
         public CALLEDORJobInfo JobInfo { get; private set; }
-
-        internal TmConnectionPool ConnectionPool { get; private set; }
 
         /// <summary>Schedules every job of the schedule file.</summary>
         public void Start()

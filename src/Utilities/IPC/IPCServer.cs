@@ -61,11 +61,8 @@ namespace AlmeZo.CALLEDOR.Utilities.IPC
     {
         private int m_port;
 
-        public string ProcessId { get; private set; }
-
         public bool CreatebyFindingValidPort(string processId, int startPort)
         {
-            ProcessId = processId;
             for (int port = startPort; port < startPort + 1000 && port <= IPEndPoint.MaxPort; port++)
             {
                 TcpListener probe = new TcpListener(IPAddress.Loopback, port);
