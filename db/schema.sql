@@ -242,12 +242,16 @@ BEGIN
 END $$ LANGUAGE plpgsql;
 
 -- The synced set (not in use) becomes the one in use: it takes the other syncs' tables from the set in use.
+-- Once a statement that marks a sync done, however many setting rows of that type it updates.
 CREATE FUNCTION tr_ADServiceSetting_SyncDone() RETURNS trigger AS $$
-DECLARE t text; used text := (SELECT InUse FROM tb_AD_TableInUse); synced text;
+DECLARE t text; used text := (SELECT InUse FROM tb_AD_TableInUse); synced text; syncedType int;
 BEGIN
+    SELECT n.ServerType INTO syncedType FROM new_rows n JOIN old_rows o ON o.ID = n.ID
+    WHERE n.FailType = 0 AND n.LastUpdateTime IS DISTINCT FROM o.LastUpdateTime AND n.ServerType IN (1, 4, 5, 6) LIMIT 1;
+    IF NOT FOUND THEN RETURN NULL; END IF;
     synced := CASE used WHEN 'A' THEN 'B' ELSE 'A' END;
     FOREACH t IN ARRAY fn_AD_Tables(0) LOOP
-        IF NOT t = ANY (fn_AD_Tables(NEW.ServerType)) THEN
+        IF NOT t = ANY (fn_AD_Tables(syncedType)) THEN
             EXECUTE format('TRUNCATE %1$s_%2$s; INSERT INTO %1$s_%2$s SELECT * FROM %1$s_%3$s', t, synced, used);
         END IF;
         EXECUTE format('TRUNCATE %s_%s', t, used);
@@ -256,8 +260,8 @@ BEGIN
     RETURN NULL;
 END $$ LANGUAGE plpgsql;
 
-CREATE TRIGGER tr_ADServiceSetting_SyncDone AFTER UPDATE ON tb_ADServiceSetting FOR EACH ROW
-    WHEN (NEW.FailType = 0 AND NEW.LastUpdateTime IS DISTINCT FROM OLD.LastUpdateTime AND NEW.ServerType IN (1, 4, 5, 6))
+CREATE TRIGGER tr_ADServiceSetting_SyncDone AFTER UPDATE ON tb_ADServiceSetting
+    REFERENCING OLD TABLE AS old_rows NEW TABLE AS new_rows FOR EACH STATEMENT
     EXECUTE FUNCTION tr_ADServiceSetting_SyncDone();
 
 -- A group sync keeps the member-sync schedule of the groups it read again.
@@ -361,7 +365,8 @@ END $$ LANGUAGE plpgsql;
 CREATE FUNCTION fn_DLP_GetLogExportingList()
 RETURNS TABLE (JobID2 int, UserGuid varchar, DomainAccount varchar, IsComplianceOfficer int, IsIncidentReviewer int) AS $$
     SELECT j.JobID2, j.UserGuid, j.DomainAccount, j.IsComplianceOfficer, j.IsIncidentReviewer
-    FROM tb_DLP_NotificationJob j WHERE j.Status = 0 ORDER BY j.IsComplianceOfficer DESC, j.JobID2;
+    FROM tb_DLP_NotificationJob j WHERE j.Status = 0 AND j.CreateTime = (SELECT max(CreateTime) FROM tb_DLP_NotificationJob)
+    ORDER BY j.IsComplianceOfficer DESC, j.JobID2;
 $$ LANGUAGE sql;
 
 CREATE FUNCTION sp_DLP_UpdateNotificationStatus(JobID2 text, FileName text, Status int) RETURNS void AS $$

@@ -132,6 +132,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
         {
             string engineers = "0B7A1C10-0000-4000-8000-000000000401";
             Server("corp.example.com", null, CorpAdmin, "P@ssw0rd!", 5);
+            Server("corp.example.com", null, CorpAdmin, "P@ssw0rd!", 5); // both rows are marked done by one statement
             Database.Execute("insert into tb_AD_Group_A (GUID, Name, DN, Domain, IsScheduled) values ('" + engineers + "', 'Engineers', 'old', 'old', true)");
 
             Assert.True(new ADGroupSyncScheduler().ScheduleDataSync());

@@ -53,13 +53,20 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             Assert.True(new DLPNotification().ScheduleTask());
             Assert.Equal(4, Database.Rows("select * from tb_DLP_NotificationJob").Count);
             Assert.Equal(last, Database.Rows("select SettingValue from tb_EventCenterSetting where SettingField = 'IDCB_LastNotification'").Single()[0]);
+
+            // Due again after officer2 left: only this run's jobs are exported, not the earlier run's pending officer.
+            Database.Execute("delete from tb_DLP_NotificationRecipient where DomainAccount = 'CORP\\officer2'; " +
+                "update tb_EventCenterSetting set SettingValue = '2026-01-01 00:00:00' where SettingField = 'IDCB_LastNotification'");
+            Assert.True(new DLPNotification().ScheduleTask());
+            Assert.Equal(new[] { "CORP\\officer1", "CORP\\reviewer" },
+                Database.Rows("select DomainAccount from tb_DLP_NotificationJob where Status = 1 order by JobID2 offset 2").Select(r => r[0]));
         }
 
         [Fact]
         public void DdeiJobsOfEachEventAreExportedWithTheirRowAsJson()
         {
             Database.Execute("truncate tb_DDEI_NotificationJob; insert into tb_DDEI_NotificationJob (EventID, Sender, Recipient, Subject, ThreatName, DetectedTime) values " +
-                "('EMAIL_MESSAGES_WITH_THREATS', 'a@bad.example', 'b@corp.example.com', 'Invoice', 'TROJ_X', '2026-12-01 10:00:00'), " +
+                "('EMAIL_MESSAGES_WITH_THREATS', 'a@bad.example', 'b@corp.example.com', 'Q&A #7 = 50% off', 'TROJ_X', '2026-12-01 10:00:00'), " +
                 "('THREAT_SENT_TO_WATCHLIST', 'c@bad.example', 'd@corp.example.com', 'Hello', 'WORM_Y', '2026-12-02 11:00:00')");
 
             Assert.True(new DDEINotification().ThreatEmailMessage());
@@ -70,7 +77,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             string export = Export(jobs[0][2]);
             Assert.Contains("EventID=EMAIL_MESSAGES_WITH_THREATS", export);
             JObject data = JObject.Parse(export.Split('\n').Single(l => l.StartsWith("data=")).Substring(5));
-            Assert.Equal("Invoice", (string)data["Subject"]);
+            Assert.Equal("Q&A #7 = 50% off", (string)data["Subject"]);
             Assert.Equal("2026-12-01 10:00:00", (string)data["DetectedTime"]);
 
             Assert.True(new DDEINotification().ThreatSentToWatchList());

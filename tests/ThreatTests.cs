@@ -38,9 +38,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
                 Assert.Equal("Amsterdam", rows[7][5]);
                 Assert.Equal(8, Database.Rows("select watermark from tb_journalcheckpoint").Single()[0]);
 
-                // A new pattern: the engine imports it and the destination not found before is looked up again.
+                // A new pattern: the engine imports it and the destination not found before is looked up again (an entry over the look-up buffer).
                 File.WriteAllText(Pattern, shipped.Replace("#version 1.0.100", "#version 1.0.101") +
-                    "clean.example.org\t{\"create_time\":\"\",\"modify_time\":\"\",\"first_seen\":\"\",\"last_seen\":\"\",\"apt_group\":[],\"mal\":[{\"family\":\"ADW_LATE\"}],\"creator\":\"\",\"modifier\":\"\",\"location\":[]}\n");
+                    "clean.example.org\t{\"create_time\":\"\",\"modify_time\":\"\",\"first_seen\":\"\",\"last_seen\":\"\",\"apt_group\":[],\"mal\":[{\"family\":\"ADW_LATE\"}],\"creator\":\"" + new string('x', 5000) + "\",\"modifier\":\"\",\"location\":[]}\n");
                 File.WriteAllText("ProductData/TMIA/NEW_TMIA_PATTERN.dat", "");
                 Assert.True(new TMIARetriver().ScheduleTask());
                 Assert.Equal(new object[] { 1, "ADW_LATE" }, Database.Rows("select SLF_Status, MalwareFamilies from tb_CnCDetection where ID = 4").Single());

@@ -1,5 +1,6 @@
 // Stand-in for LumenWorks.Framework.IO.Csv.CsvReader (not served for this platform): the
-// CsvReader(TextReader, hasHeaders) data reader, handing on to CsvHelper's CsvDataReader.
+// CsvReader(TextReader, hasHeaders) data reader, handing on to CsvHelper's CsvDataReader; like
+// LumenWorks, it trims spaces around unquoted values and skips lines that begin with '#'.
 // See README "Stand-ins".
 using System;
 using System.Data;
@@ -15,7 +16,8 @@ namespace LumenWorks.Framework.IO.Csv
 
         public CsvReader(TextReader reader, bool hasHeaders)
         {
-            m_csv = new global::CsvHelper.CsvReader(reader, new global::CsvHelper.Configuration.CsvConfiguration(CultureInfo.InvariantCulture) { HasHeaderRecord = hasHeaders });
+            m_csv = new global::CsvHelper.CsvReader(reader, new global::CsvHelper.Configuration.CsvConfiguration(CultureInfo.InvariantCulture) {
+                HasHeaderRecord = hasHeaders, TrimOptions = global::CsvHelper.Configuration.TrimOptions.Trim, AllowComments = true });
             m_inner = new global::CsvHelper.CsvDataReader(m_csv);
         }
 

@@ -2,7 +2,7 @@
 // loaded from an LDIF file ($CALLEDOR_LDIF, default directory.ldif beside the program; sample in
 // stubs/DirectoryServices/sample.ldif). Binds check the entry's userPassword; searches evaluate
 // LDAP filters (& | ! = presence, * substrings, bit-and 1.2.840.113556.1.4.803 and in-chain
-// 1.2.840.113556.1.4.1941); memberOf is computed from the groups' member values; objectGUID is
+// 1.2.840.113556.1.4.1941); memberOf is computed from the groups' member values, directReports from manager; objectGUID is
 // returned as byte[]. See README "Stand-ins".
 using System;
 using System.Collections;

@@ -105,12 +105,16 @@ namespace System.DirectoryServices.Ldap
                 else current.Add(name, value);
             }
             foreach (Entry e in Entries) m_byDN[e.DN] = e;
-            foreach (Entry group in Entries)
+            foreach (Entry entry in Entries)
             {
-                foreach (string member in group.Raw("member"))
+                Entry m;
+                foreach (string member in entry.Raw("member"))
                 {
-                    Entry m;
-                    if (m_byDN.TryGetValue(member, out m)) m.Add("memberOf", group.DN);
+                    if (m_byDN.TryGetValue(member, out m)) m.Add("memberOf", entry.DN);
+                }
+                foreach (string manager in entry.Raw("manager"))
+                {
+                    if (m_byDN.TryGetValue(manager, out m)) m.Add("directReports", entry.DN);
                 }
             }
         }

@@ -219,7 +219,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     }
                     string json = JsonConvert.SerializeObject(param);
 
-					string strMyURL = string.Format(strURL, "SummaryToExportDDEI", strEvent, json);
+					string strMyURL = string.Format(strURL, "SummaryToExportDDEI", strEvent, System.Web.HttpUtility.UrlEncode(json));
                     
 					m_log.DebugFormat("[DDEINotification]: strExportURL = " + strMyURL);
 					try

@@ -170,6 +170,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                 m_sbJSON.Capacity = 0;
                 m_sbJSON = new StringBuilder((int)Returnsize);
                 ret = fn_LookupCnCDB(m_CnCDBPtr, m_CnCDBLookupOptions, iType, strKey, (uint)(strKey.Length + 1), m_sbJSON, (uint)(m_sbJSON.Capacity), ref Returnsize);
+                if (ret == TMIAErrorCode.TMIA_SUCCESS)
+                    strJSON = m_sbJSON.ToString();
             }
             return ret;
         }
