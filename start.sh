@@ -11,8 +11,7 @@ if [ "$1" = stop ]; then
     printf '\0\0\0\2\0\1' >&3
     head -c 6 <&3 | od -An -tx1
     sleep 2
-    pkill -f "Hosts.exe http://localhost:18080/" || true
-    pkill -f "aiosmtpd -n -l localhost:2525" || true
+    kill "$(cat $RUN/Hosts.pid)" "$(cat $RUN/SmtpSink.pid)" 2>/dev/null || true
     exit 0
 fi
 read -r PG_VERSION PG_CLUSTER _ < <(pg_lsclusters -h | head -1)
@@ -22,8 +21,11 @@ if ! PGPASSWORD=calledor psql -h localhost -U calledor -d db_ControlManager -c '
 fi
 dotnet build src/LogProcessor.csproj -v q -nologo >/dev/null
 dotnet build stubs/hosts/Hosts.csproj -v q -nologo >/dev/null
-(cd stubs/hosts/bin/Debug && nohup mono Hosts.exe http://localhost:18080/ . "$PWD/../../../../$RUN/ExportTmp" >hosts.log 2>&1 &)
+HOSTS=stubs/hosts/bin/Debug
+nohup mono $HOSTS/Hosts.exe http://localhost:18080/ $HOSTS $RUN/ExportTmp >$HOSTS/hosts.log 2>&1 &
+echo $! > $RUN/Hosts.pid
 nohup /usr/bin/python3 -m aiosmtpd -n -l localhost:2525 -c aiosmtpd.handlers.Mailbox "$PWD/$RUN/Mail" >/dev/null 2>&1 &
+echo $! > $RUN/SmtpSink.pid
 cd "$RUN"
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$PWD/registry"
 echo "LogProcessor starts in $PWD (log: DebugLog/LogProcessor.log)"

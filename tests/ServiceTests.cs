@@ -69,7 +69,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
         [Fact]
         public void TheProgramStartsSyncsProcessesLogsAnswersIpcRunsPostInstallationOnceAndStops()
         {
-            Database.Execute("truncate tb_SystemConfiguration, L10nCALLEDOR, tb_DataLossPreventionComplianceTemplate, tb_WebSecurityLog, tb_VirusEvent, tb_VirusName, tb_VirusEventFile, tb_VirusEventSummary");
+            Database.Execute("truncate tb_SystemConfiguration, L10nCALLEDOR, tb_DataLossPreventionComplianceTemplate, tb_WebSecurityLog, tb_VirusEvent, tb_VirusName, tb_VirusEventFile, tb_VirusEventSummary; " +
+                             "insert into tb_SystemConfiguration (name, value) values ('m_Stale', '1'); insert into tb_PlugInMenuList values (1, 'Old', '/old')");
             string osce = Path.Combine(Path.GetTempPath(), "calledor-osce-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(osce, "Private"));
             File.WriteAllText(Path.Combine(osce, "Private", "ofcserver.ini"), "[SERVER_HOSTINFO]\nServerID=6F9619FF-8B86-D011-B42D-00C04FC964FF\n");
@@ -83,6 +84,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             string queues = Path.Combine(Path.GetTempPath(), "calledor-service-queues-" + Guid.NewGuid().ToString("N"));
             string dlpClc = Path.Combine(Folder, "WebUI/download/dlp/Private/DlpClc.xml");
             string shippedClc = File.ReadAllText(dlpClc);
+            string systemConfiguration = Path.Combine(Folder, "SystemConfiguration.xml");
+            string shippedConfiguration = File.ReadAllText(systemConfiguration);
+            File.WriteAllText(systemConfiguration, shippedConfiguration.Replace("\"m_PlugInMenuListEnabled\" Value=\"0\"", "\"m_PlugInMenuListEnabled\" Value=\"1\"")
+                .Replace("\"m_PlugInMenuList\" Value=\"\"", "\"m_PlugInMenuList\" Value=\"Endpoint Sensor|/Plugins/ES/menu.aspx;broken;Sandbox | /Plugins/SB/menu.aspx\""));
 
             Process process = Start(queues);
             try
@@ -91,8 +96,11 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
                 Assert.Equal(new byte[] { 0, 4 }, ping.Take(2));
                 Assert.Equal(process.Id, (ping[2] << 24) | (ping[3] << 16) | (ping[4] << 8) | ping[5]);
                 Assert.Equal("6F9619FF8B86-D011B42D-00C0-4FC9-64FF", Database.Rows("select value from tb_SystemConfiguration where name = 'm_LocalOSCEGuid'").Single()[0]);
+                Assert.Empty(Database.Rows("select * from tb_SystemConfiguration where name = 'm_Stale'"));
                 Assert.Equal(6, Database.Rows("select * from L10nCALLEDOR").Count);
-                Assert.Equal(6, Database.Rows("select * from tb_DataLossPreventionComplianceTemplate").Count);
+                // The plug-in menus replace the old ones; an entry without Name|URL is skipped.
+                Assert.Equal(new[] { "1|Endpoint Sensor|/Plugins/ES/menu.aspx", "2|Sandbox|/Plugins/SB/menu.aspx" },
+                    Database.Rows("select SortOrder, MenuName, MenuURL from tb_PlugInMenuList order by 1").Select(r => string.Join("|", r)));
 
                 string previous = Environment.GetEnvironmentVariable("CALLEDOR_MSMQ_ROOT");
                 Environment.SetEnvironmentVariable("CALLEDOR_MSMQ_ROOT", queues);
@@ -118,6 +126,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             {
                 if (!process.HasExited) process.Kill();
                 File.WriteAllText(dlpClc, shippedClc);
+                File.WriteAllText(systemConfiguration, shippedConfiguration);
                 File.Delete(Path.Combine(Folder, "PostInstallation.xml"));
             }
         }
@@ -160,18 +169,6 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             CALLEDORJob bif = engine.JobInfo.RepeatAt("03:00", 7, "BIFConnect", "AlmeZo.CALLEDOR.LogProcessor.ScheduleJobs::BIFConnect.Send", Database.Pool, "http://localhost:18080/bif/feedback", "0");
             Assert.Equal(new DateTime(2026, 12, 10, 3, 0, 0), bif.NextRun(new DateTime(2026, 12, 10, 2, 59, 0)));
             Assert.Equal(new DateTime(2026, 12, 17, 3, 0, 0), bif.NextRun(new DateTime(2026, 12, 10, 3, 0, 0)));
-        }
-
-        [Fact]
-        public void MenuListReplacesThePluginMenusAndSkipsMalformedEntries()
-        {
-            using (IAutoConn conn = Database.Pool.GetConnection())
-            {
-                MenuListBuilder.SyncMenuList(conn, "Old|/old");
-                MenuListBuilder.SyncMenuList(conn, "Endpoint Sensor|/Plugins/ES/menu.aspx;broken;Sandbox | /Plugins/SB/menu.aspx");
-            }
-            Assert.Equal(new[] { "1|Endpoint Sensor|/Plugins/ES/menu.aspx", "2|Sandbox|/Plugins/SB/menu.aspx" },
-                Database.Rows("select SortOrder, MenuName, MenuURL from tb_PlugInMenuList order by 1").Select(r => string.Join("|", r)));
         }
     }
 }

@@ -13,13 +13,6 @@ using System.Runtime.InteropServices;
 
 namespace System.DirectoryServices
 {
-    public enum SearchScope
-    {
-        Base = 0,
-        OneLevel = 1,
-        Subtree = 2,
-    }
-
     public class DirectoryEntry : IDisposable
     {
         public DirectoryEntry() : this(null) { }
@@ -75,23 +68,19 @@ namespace System.DirectoryServices
 
     public class DirectorySearcher : IDisposable
     {
-        public DirectorySearcher() : this(new DirectoryEntry()) { }
-
-        public DirectorySearcher(DirectoryEntry searchRoot) : this(searchRoot, null) { }
+        public DirectorySearcher() : this(new DirectoryEntry(), null) { }
 
         public DirectorySearcher(DirectoryEntry searchRoot, string filter)
         {
             SearchRoot = searchRoot;
             Filter = filter ?? "(objectClass=*)";
             PropertiesToLoad = new StringCollection();
-            SearchScope = SearchScope.Subtree;
         }
 
         public DirectoryEntry SearchRoot { get; set; }
         public string Filter { get; set; }
         public StringCollection PropertiesToLoad { get; private set; }
         public int PageSize { get; set; }
-        public SearchScope SearchScope { get; set; }
 
         public SearchResult FindOne()
         {
@@ -102,7 +91,7 @@ namespace System.DirectoryServices
         {
             Ldap.Session session = Ldap.Directory.Bind(SearchRoot);
             string[] load = PropertiesToLoad.Cast<string>().ToArray();
-            return new SearchResultCollection(session.Search(SearchRoot, Filter, SearchScope)
+            return new SearchResultCollection(session.Search(SearchRoot, Filter)
                 .Select(e => new SearchResult(e, load)).ToList());
         }
 
@@ -113,11 +102,9 @@ namespace System.DirectoryServices
     {
         internal SearchResult(Ldap.Entry entry, string[] propertiesToLoad)
         {
-            Path = "LDAP://" + entry.DN;
             Properties = new ResultPropertyCollection(entry, propertiesToLoad);
         }
 
-        public string Path { get; private set; }
         public ResultPropertyCollection Properties { get; private set; }
     }
 
@@ -130,8 +117,6 @@ namespace System.DirectoryServices
             m_results = results;
         }
 
-        public int Count { get { return m_results.Count; } }
-        public SearchResult this[int index] { get { return m_results[index]; } }
         public IEnumerator GetEnumerator() { return m_results.GetEnumerator(); }
         public void Dispose() { }
     }
@@ -160,9 +145,6 @@ namespace System.DirectoryServices
                 return m_values.TryGetValue(name, out values) ? values : new ResultPropertyValueCollection(new object[0]);
             }
         }
-
-        public bool Contains(string propertyName) { return m_values.ContainsKey(propertyName); }
-        public ICollection PropertyNames { get { return m_values.Keys; } }
     }
 
     public class ResultPropertyValueCollection : ReadOnlyCollectionBase

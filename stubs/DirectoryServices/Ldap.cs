@@ -177,7 +177,7 @@ namespace System.DirectoryServices.Ldap
             return m_directory.Find(dn ?? DomainOf(host).Raw("nCName")[0]);
         }
 
-        public IEnumerable<Entry> Search(DirectoryEntry root, string filter, SearchScope scope)
+        public IEnumerable<Entry> Search(DirectoryEntry root, string filter)
         {
             string host, dn;
             bool forest = Parse(root.Path, out host, out dn);
@@ -188,7 +188,7 @@ namespace System.DirectoryServices.Ldap
             }
             Filter f = Filter.Parse(filter);
             string context = NamingContextOf(baseDN);
-            return m_directory.Entries.Where(e => InScope(e.DN, baseDN, scope) && (forest || NamingContextOf(e.DN) == context) && f.Matches(e, m_directory));
+            return m_directory.Entries.Where(e => InScope(e.DN, baseDN) && (forest || NamingContextOf(e.DN) == context) && f.Matches(e, m_directory));
         }
 
         /// <summary>The naming context (domain or configuration partition) an entry belongs to: a domain search stays in its domain.</summary>
@@ -199,12 +199,9 @@ namespace System.DirectoryServices.Ldap
                 .OrderByDescending(nc => nc.Length).FirstOrDefault() ?? "";
         }
 
-        private static bool InScope(string dn, string baseDN, SearchScope scope)
+        private static bool InScope(string dn, string baseDN)
         {
-            if (baseDN.Length == 0) return scope != SearchScope.Base;
-            if (dn.Equals(baseDN, StringComparison.OrdinalIgnoreCase)) return scope != SearchScope.OneLevel;
-            if (!dn.EndsWith("," + baseDN, StringComparison.OrdinalIgnoreCase)) return false;
-            return scope == SearchScope.Subtree || dn.Substring(0, dn.Length - baseDN.Length - 1).Split(',').Length == 1;
+            return baseDN.Length == 0 || dn.Equals(baseDN, StringComparison.OrdinalIgnoreCase) || dn.EndsWith("," + baseDN, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>The domain a host names (its DNS name or a name under it); otherwise the forest root domain.</summary>

@@ -34,11 +34,10 @@ namespace System.Management
             m_objects = objects;
         }
 
-        public int Count { get { return m_objects.Count; } }
         public IEnumerator GetEnumerator() { return m_objects.GetEnumerator(); }
     }
 
-    public class ManagementObjectSearcher : IDisposable
+    public class ManagementObjectSearcher
     {
         private readonly string m_query;
 
@@ -83,11 +82,9 @@ namespace System.Management
         private static ManagementObject Object(string selected, string name, object value)
         {
             Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            if (selected.Equals(name, StringComparison.OrdinalIgnoreCase) || selected == "*") properties[name] = value;
+            if (selected.Equals(name, StringComparison.OrdinalIgnoreCase)) properties[name] = value;
             return new ManagementObject(properties);
         }
-
-        public void Dispose() { }
     }
 
     public class ManagementException : Exception

@@ -72,23 +72,15 @@ namespace System.Data.SqlClient
                 switch (key.Replace(" ", "").ToLowerInvariant())
                 {
                     case "datasource":
-                    case "server":
-                    case "address":
-                        string[] hostPort = value.Replace("tcp:", "").Split(',');
-                        string host = hostPort[0].Split('\\')[0];
-                        target.Host = host == "." || host == "(local)" ? "localhost" : host;
-                        if (hostPort.Length > 1) target.Port = int.Parse(hostPort[1]);
+                        target.Host = value;
                         break;
                     case "initialcatalog":
-                    case "database":
                         target.Database = value;
                         break;
                     case "userid":
-                    case "uid":
                         target.Username = value;
                         break;
                     case "password":
-                    case "pwd":
                         target.Password = value;
                         break;
                     case "minpoolsize":
@@ -96,10 +88,6 @@ namespace System.Data.SqlClient
                         break;
                     case "maxpoolsize":
                         target.MaxPoolSize = int.Parse(value);
-                        break;
-                    case "connecttimeout":
-                    case "connectiontimeout":
-                        target.Timeout = int.Parse(value);
                         break;
                 }
             }

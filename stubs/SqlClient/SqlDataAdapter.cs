@@ -110,8 +110,6 @@ namespace System.Data.SqlClient
     {
         public string SourceColumn { get; set; }
         public string DestinationColumn { get; set; }
-        public int SourceOrdinal { get; set; }
-        public int DestinationOrdinal { get; set; }
     }
 
     public sealed class SqlBulkCopyColumnMappingCollection : List<SqlBulkCopyColumnMapping>
@@ -119,13 +117,6 @@ namespace System.Data.SqlClient
         public SqlBulkCopyColumnMapping Add(string sourceColumn, string destinationColumn)
         {
             SqlBulkCopyColumnMapping m = new SqlBulkCopyColumnMapping { SourceColumn = sourceColumn, DestinationColumn = destinationColumn };
-            Add(m);
-            return m;
-        }
-
-        public SqlBulkCopyColumnMapping Add(int sourceOrdinal, int destinationOrdinal)
-        {
-            SqlBulkCopyColumnMapping m = new SqlBulkCopyColumnMapping { SourceOrdinal = sourceOrdinal, DestinationOrdinal = destinationOrdinal };
             Add(m);
             return m;
         }
@@ -179,8 +170,8 @@ namespace System.Data.SqlClient
                     ? Enumerable.Range(0, Math.Min(table.Columns.Count, names.Count)).Select(i => new[] { i, i }).ToList()
                     : ColumnMappings.Select(m => new[]
                     {
-                        m.SourceColumn != null ? table.Columns[m.SourceColumn].Ordinal : m.SourceOrdinal,
-                        m.DestinationColumn != null ? names.FindIndex(n => string.Equals(n, m.DestinationColumn, StringComparison.OrdinalIgnoreCase)) : m.DestinationOrdinal,
+                        table.Columns[m.SourceColumn].Ordinal,
+                        names.FindIndex(n => string.Equals(n, m.DestinationColumn, StringComparison.OrdinalIgnoreCase)),
                     }).ToList();
                 if (pairs.Any(p => p[1] < 0)) throw new InvalidOperationException("A column mapping names no column of " + destination);
                 string copy = string.Format("COPY {0} ({1}) FROM STDIN (FORMAT BINARY)", destination,

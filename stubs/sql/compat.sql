@@ -10,20 +10,9 @@ CREATE OR REPLACE FUNCTION public.tsql_convert(n int, x timestamp, style int) RE
     SELECT left(to_char(x, CASE style WHEN 101 THEN 'MM/DD/YYYY' WHEN 108 THEN 'HH24:MI:SS' ELSE 'YYYY-MM-DD HH24:MI:SS' END), n);
 $$ LANGUAGE sql IMMUTABLE;
 
-CREATE OR REPLACE FUNCTION public.tsql_convert(n int, x anyelement, style int) RETURNS varchar AS $$
-    SELECT left(x::text, n);
-$$ LANGUAGE sql IMMUTABLE;
-
--- DATEADD(part, n, x) for the parts SQL Server abbreviates.
+-- DATEADD(hh, n, x), the only part the code's T-SQL uses.
 CREATE OR REPLACE FUNCTION public.tsql_dateadd(part text, n numeric, x timestamp) RETURNS timestamp AS $$
-    SELECT x + n * CASE lower(part)
-        WHEN 'hh' THEN interval '1 hour' WHEN 'hour' THEN interval '1 hour'
-        WHEN 'mi' THEN interval '1 minute' WHEN 'n' THEN interval '1 minute' WHEN 'minute' THEN interval '1 minute'
-        WHEN 'ss' THEN interval '1 second' WHEN 's' THEN interval '1 second' WHEN 'second' THEN interval '1 second'
-        WHEN 'mm' THEN interval '1 month' WHEN 'm' THEN interval '1 month' WHEN 'month' THEN interval '1 month'
-        WHEN 'yy' THEN interval '1 year' WHEN 'yyyy' THEN interval '1 year' WHEN 'year' THEN interval '1 year'
-        WHEN 'wk' THEN interval '1 week' WHEN 'ww' THEN interval '1 week' WHEN 'week' THEN interval '1 week'
-        ELSE interval '1 day' END;
+    SELECT x + n * interval '1 hour';
 $$ LANGUAGE sql IMMUTABLE;
 
 -- master..syslanguages / master..sysconfigures: the server's default language.

@@ -144,7 +144,6 @@ namespace AlmeZo.CALLEDOR.LogProcessor.JobEngine
 
         internal CALLEDORJob(CALLEDORJobEngine engine, string name, TimeSpan startTime, TimeSpan interval, MethodInfo method, object[] args)
         {
-            if (interval <= TimeSpan.Zero) throw new ArgumentOutOfRangeException("interval", "A job repeats after a positive interval.");
             m_engine = engine;
             Name = name;
             m_startTime = startTime;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Xml;
 using AlmeZo.CALLEDOR.Utilities.DB;
 
@@ -30,7 +29,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Configuration
 
         public override string ToString()
         {
-            return Regex.Replace(ConnectionString, @"(Password|Pwd)\s*=[^;]*", "$1=*****", RegexOptions.IgnoreCase);
+            return ConnectionString;
         }
     }
 }

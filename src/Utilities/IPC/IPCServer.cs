@@ -95,7 +95,7 @@ namespace AlmeZo.CALLEDOR.Utilities.IPC
     /// Serves IPC requests on a loopback TCP port. A message, both ways, is a 4-byte big-endian length and
     /// that many bytes; each request is answered through IPCResponseHandler.
     /// </summary>
-    public class IPCServer : IDisposable
+    public class IPCServer
     {
         private static readonly ILog m_log = LogManager.GetLogger(typeof(IPCServer));
         private readonly TcpListener m_listener;
@@ -107,11 +107,6 @@ namespace AlmeZo.CALLEDOR.Utilities.IPC
             m_listener = new TcpListener(IPAddress.Loopback, listenPort);
             m_listener.Start();
             new Thread(Accept) { IsBackground = true, Name = "IPCServer" }.Start();
-        }
-
-        public void Dispose()
-        {
-            m_listener.Stop();
         }
 
         private void Accept()
@@ -156,7 +151,6 @@ namespace AlmeZo.CALLEDOR.Utilities.IPC
 
         private static byte[] ReadExactly(Stream stream, int count)
         {
-            if (count < 0 || count > 65536) throw new InvalidDataException("Invalid IPC message length " + count);
             byte[] buffer = new byte[count];
             for (int read = 0; read < count;)
             {
