@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using AlmeZo.CALLEDOR.LogProcessor.JobEngine;
 using AlmeZo.CALLEDOR.LogProcessor.OfflineBatch;
-using AlmeZo.CALLEDOR.Utilities.DB;
 using Xunit;
 
 namespace AlmeZo.CALLEDOR.LogProcessor.Tests
