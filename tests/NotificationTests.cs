@@ -22,6 +22,22 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             return File.ReadAllText(Path.Combine("ExportTmp", (string)fileName));
         }
 
+        /// <summary>Runs a job while the web console cannot write its export (it answers without the success token).</summary>
+        static void WithoutExportFolder(Action job)
+        {
+            Directory.Delete("ExportTmp", true);
+            File.WriteAllText("ExportTmp", "");
+            try
+            {
+                job();
+            }
+            finally
+            {
+                File.Delete("ExportTmp");
+                Directory.CreateDirectory("ExportTmp");
+            }
+        }
+
         [Fact]
         public void DueDlpSummaryIsExportedForTheFirstComplianceOfficerAndTheReviewersOnly()
         {
@@ -60,6 +76,11 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             Assert.True(new DLPNotification().ScheduleTask());
             Assert.Equal(new[] { "CORP\\officer1", "CORP\\reviewer" },
                 Database.Rows("select DomainAccount from tb_DLP_NotificationJob where Status = 1 order by JobID2 offset 2").Select(r => r[0]));
+
+            // A failed export is not recorded as done.
+            Database.Execute("truncate tb_DLP_NotificationJob; update tb_EventCenterSetting set SettingValue = '2026-01-01 00:00:00' where SettingField = 'IDCB_LastNotification'");
+            WithoutExportFolder(() => new DLPNotification().ScheduleTask());
+            Assert.Equal(new[] { "0|", "0|" }, Database.Rows("select Status, FileName from tb_DLP_NotificationJob where DomainAccount <> 'CORP\\nobody'").Select(r => r[0] + "|" + r[1]));
         }
 
         [Fact]
@@ -82,6 +103,12 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
 
             Assert.True(new DDEINotification().ThreatSentToWatchList());
             Assert.Contains("EventID=THREAT_SENT_TO_WATCHLIST", Export(Database.Rows("select FileName from tb_DDEI_NotificationJob where Status = 1 and EventID = 'THREAT_SENT_TO_WATCHLIST'").Single()[0]));
+
+            // A failed export is not recorded as done.
+            Database.Execute("truncate tb_DDEI_NotificationJob; insert into tb_DDEI_NotificationJob (EventID, Sender, Recipient, Subject, ThreatName, DetectedTime) values " +
+                "('EMAIL_MESSAGES_WITH_THREATS', 'e@bad.example', 'f@corp.example.com', 'Hi', 'TROJ_Z', '2026-12-03 12:00:00')");
+            WithoutExportFolder(() => new DDEINotification().ThreatEmailMessage());
+            Assert.Equal(new object[] { 0, DBNull.Value }, Database.Rows("select Status, FileName from tb_DDEI_NotificationJob").Single());
         }
     }
 }

@@ -94,6 +94,18 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             Assert.True(new ThreatIntelligenceInfo().Import());
             Assert.Equal(2, Database.Rows("select * from tb_ThreatIntelligenceInfo").Count);
             Assert.Empty(Directory.GetFiles("ProductData/TI/Archive"));
+
+            // A file the database refuses (a rating over 32 characters) stays for the next run.
+            File.WriteAllText("ProductData/TI/ti-long.csv", header + "TROJ_D," + new string('H', 40) + ",Low,Low,Low,1\n");
+            try
+            {
+                Assert.False(new ThreatIntelligenceInfo().Import());
+                Assert.True(File.Exists("ProductData/TI/ti-long.csv"));
+            }
+            finally
+            {
+                File.Delete("ProductData/TI/ti-long.csv");
+            }
         }
     }
 }

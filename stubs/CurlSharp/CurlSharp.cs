@@ -27,7 +27,7 @@ namespace CurlSharp
         public static void GlobalCleanup() { }
     }
 
-    public class CurlEasy
+    public class CurlEasy : IDisposable
     {
         private readonly Dictionary<CurlOption, object> m_options = new Dictionary<CurlOption, object>();
         private int m_responseCode;
@@ -108,6 +108,11 @@ namespace CurlSharp
         {
             intVal = m_responseCode;
             return CurlCode.Ok;
+        }
+
+        public void Dispose()
+        {
+            m_options.Clear();
         }
     }
 }

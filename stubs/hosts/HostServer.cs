@@ -130,8 +130,15 @@ namespace CALLEDOR.Stubs.Hosts
             if (action != "SummarytoExportDLP" && action != "SummaryToExportDDEI") return "Unknown action: " + action;
             string extension = action == "SummarytoExportDLP" ? (query["Format"] ?? "csv") : "json";
             string file = string.Format("{0}_{1:yyyyMMddHHmmss}_{2}.{3}", action, DateTime.Now, Interlocked.Increment(ref m_exports), extension);
-            Directory.CreateDirectory(m_exportFolder);
-            File.WriteAllLines(Path.Combine(m_exportFolder, file), query.AllKeys.Select(k => k + "=" + query[k]));
+            try
+            {
+                Directory.CreateDirectory(m_exportFolder);
+                File.WriteAllLines(Path.Combine(m_exportFolder, file), query.AllKeys.Select(k => k + "=" + query[k]));
+            }
+            catch (IOException e)
+            {
+                return "Export failed: " + e.Message;
+            }
             return "__CALLEDOR_EXPORT_SUCCESS__" + file;
         }
 

@@ -151,7 +151,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             }
             catch (Exception ex)
             {
-                m_log.ErrorFormat("[DDEINotification]: IsNeedToDoTsak() Failed", ex);
+                m_log.Error("[DDEINotification]: IsNeedToDoTsak() Failed", ex);
             
             }
             finally
@@ -194,7 +194,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             //use 10 minutes timeout
             m_webClient = new WebClientExt(600000);
-			//webclient, in case export processor is using https, in case the local web server cert. is self-signed, this callback allows webclient to download the file from that server only
+			//webclient, in case export processor is using https, in case the local web server cert. is self-signed, this callback allows webclient to download the file from that server (on this machine) only
 			ServicePointManager.ServerCertificateValidationCallback = (object s, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) =>
 			{
 				if (sslPolicyErrors == SslPolicyErrors.None)
@@ -202,10 +202,11 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 					return true;
 				}
 				HttpWebRequest request = s as HttpWebRequest;
-				return request != null && string.Equals(request.RequestUri.Host, m_strWebAddress, StringComparison.OrdinalIgnoreCase);
+				return request != null && request.RequestUri.IsLoopback && string.Equals(request.RequestUri.Host, m_strWebAddress, StringComparison.OrdinalIgnoreCase);
 			};
 
 			m_log.Debug("[DDEINotification]: *********************** START TO EXPORTING ***********************");
+            using (m_webClient)
             using (IAutoConn conn = m_dbConnPool.GetConnection())
             {
                 string strErrString = "";
@@ -241,16 +242,16 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                             m_log.DebugFormat("[DDEINotification]: Exported file: {0}", strErrString);
                         }
 
-						UpdateStatusToDB(conn.SqlConn, strJobID2, strErrString, true, strEvent);
+						UpdateStatusToDB(conn.SqlConn, strJobID2, strErrString, strErrString != null, strEvent);
 						
 					}
 					catch (Exception ex)
 					{
-						m_log.ErrorFormat("[DDEINotification]: Exporting failed with exception.", ex);
+						m_log.Error("[DDEINotification]: Exporting failed with exception.", ex);
+						bResult = false;
 					}
 				}
 			}
-			m_webClient.Dispose();
 			m_log.Debug("[DDEINotification]: ********************** END OF EXPORTING ***************************");
 			
 			m_log.Debug("================== DDEI Notification end ===================");

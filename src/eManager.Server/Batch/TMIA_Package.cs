@@ -170,7 +170,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     {
                         sb.Append(this.Locations[i].City + ";");
                     }
-                    return sb.ToString().TrimEnd(new char[] { ';' });
+                    return sb.ToString(0, sb.Length - 1);
                 }
             }
         }
@@ -188,7 +188,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     {
                         sb.Append(this.Locations[i].Country + ";");
                     }
-                    return sb.ToString().TrimEnd(new char[] { ';' });
+                    return sb.ToString(0, sb.Length - 1);
                 }
             }
         }

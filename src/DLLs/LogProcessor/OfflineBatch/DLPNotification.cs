@@ -339,7 +339,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             m_webClient = new WebClientExt(600000); // timeout 10 min
 
-            //trust the certificate of the local web console only
+            //trust the certificate of the local web console (on this machine) only
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(
                     delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                     {
@@ -348,7 +348,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                             return true;
                         }
                         HttpWebRequest request = sender as HttpWebRequest;
-                        return request != null && string.Equals(request.RequestUri.Host, m_strWebAddress, StringComparison.OrdinalIgnoreCase);
+                        return request != null && request.RequestUri.IsLoopback && string.Equals(request.RequestUri.Host, m_strWebAddress, StringComparison.OrdinalIgnoreCase);
                     }
             );
 
@@ -392,6 +392,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             if (dtTaskList == null)
             {
                 m_log.Warn("[DLPNotification]: no Guid in dtTaskList");
+                m_webClient.Dispose();
                 return result;
             }
 
@@ -477,7 +478,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                         }
 
                         //finish exporting, update Status
-                        UpdateStatusToDB(conn.SqlConn, strJobID2, strExportedFile, true);
+                        UpdateStatusToDB(conn.SqlConn, strJobID2, strExportedFile, strExportedFile != null);
                     }
                     catch (Exception ex)
                     {

@@ -110,7 +110,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern IntPtr LoadLibrary(string libname);
-        [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool FreeLibrary(IntPtr hModule);
         [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
         private static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
@@ -365,21 +365,30 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             }
             else
             {
-                fn_CreateCnCDBOpenOptions = GetFunPtr<fnType_TMIA_createCnCDBOpenOptions>("TMIA_createCnCDBOpenOptions");
-                fn_DestroyCnCDBOpenOptions = GetFunPtr<fnType_TMIA_destroyCnCDBOpenOptions>("TMIA_destroyCnCDBOpenOptions");
-                fn_CreateCnCDBImportOptions = GetFunPtr<fnType_TMIA_createCnCDBImportOptions>("TMIA_createCnCDBImportOptions");
-                fn_DestroyCnCDBImportOptions = GetFunPtr<fnType_TMIA_destroyCnCDBImportOptions>("TMIA_destroyCnCDBImportOptions");
-                fn_CreateCnCDBLookupOptions = GetFunPtr<fnType_TMIA_createCnCDBLookupOptions>("TMIA_createCnCDBLookupOptions");
-                fn_DestroyCnCDBLookupOptions = GetFunPtr<fnType_TMIA_destroyCnCDBLookupOptions>("TMIA_destroyCnCDBLookupOptions");
-                fn_InitialCnCDBPtn = GetFunPtr<fnType_TMIA_initialCnCDBPtn>("TMIA_initialCnCDBPtn");
-                fn_OpenCnCDB = GetFunPtr<fnType_TMIA_openCnCDB>("TMIA_openCnCDB");
-                fn_CloseCnCDB = GetFunPtr<fnType_TMIA_closeCnCDB>("TMIA_closeCnCDB");
-                fn_ImportCnCDB = GetFunPtr<fnType_TMIA_importCnCDB>("TMIA_importCnCDB");
-                fn_LookupCnCDB = GetFunPtr<fnType_TMIA_lookupCnCDB>("TMIA_lookupCnCDB");
-                fn_GetEngineVersion = GetFunPtr<fnType_TMIA_getEngineVersion>("TMIA_getEngineVersion");
-                fn_GetCnCDBPtnVersion = GetFunPtr<fnType_TMIA_getCnCDBPtnVersion>("TMIA_getCnCDBPtnVersion");
-                fn_TMIA_InitLog = GetFunPtr<fnType_TMIA_initLog>("TMIA_initLog");
-                fn_TMIA_EnableLog = GetFunPtr<fnType_TMIA_enableLog>("TMIA_enableLog");
+                try
+                {
+                    fn_CreateCnCDBOpenOptions = GetFunPtr<fnType_TMIA_createCnCDBOpenOptions>("TMIA_createCnCDBOpenOptions");
+                    fn_DestroyCnCDBOpenOptions = GetFunPtr<fnType_TMIA_destroyCnCDBOpenOptions>("TMIA_destroyCnCDBOpenOptions");
+                    fn_CreateCnCDBImportOptions = GetFunPtr<fnType_TMIA_createCnCDBImportOptions>("TMIA_createCnCDBImportOptions");
+                    fn_DestroyCnCDBImportOptions = GetFunPtr<fnType_TMIA_destroyCnCDBImportOptions>("TMIA_destroyCnCDBImportOptions");
+                    fn_CreateCnCDBLookupOptions = GetFunPtr<fnType_TMIA_createCnCDBLookupOptions>("TMIA_createCnCDBLookupOptions");
+                    fn_DestroyCnCDBLookupOptions = GetFunPtr<fnType_TMIA_destroyCnCDBLookupOptions>("TMIA_destroyCnCDBLookupOptions");
+                    fn_InitialCnCDBPtn = GetFunPtr<fnType_TMIA_initialCnCDBPtn>("TMIA_initialCnCDBPtn");
+                    fn_OpenCnCDB = GetFunPtr<fnType_TMIA_openCnCDB>("TMIA_openCnCDB");
+                    fn_CloseCnCDB = GetFunPtr<fnType_TMIA_closeCnCDB>("TMIA_closeCnCDB");
+                    fn_ImportCnCDB = GetFunPtr<fnType_TMIA_importCnCDB>("TMIA_importCnCDB");
+                    fn_LookupCnCDB = GetFunPtr<fnType_TMIA_lookupCnCDB>("TMIA_lookupCnCDB");
+                    fn_GetEngineVersion = GetFunPtr<fnType_TMIA_getEngineVersion>("TMIA_getEngineVersion");
+                    fn_GetCnCDBPtnVersion = GetFunPtr<fnType_TMIA_getCnCDBPtnVersion>("TMIA_getCnCDBPtnVersion");
+                    fn_TMIA_InitLog = GetFunPtr<fnType_TMIA_initLog>("TMIA_initLog");
+                    fn_TMIA_EnableLog = GetFunPtr<fnType_TMIA_enableLog>("TMIA_enableLog");
+                }
+                catch
+                {
+                    // an export is missing: free the library again
+                    UnLoadDll();
+                    throw;
+                }
                 return 0;
             }
         }

@@ -254,7 +254,6 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                         bRet = false;
                         Logger.Instance.Error("Exception occurs!", e);
                         Logger.Instance.ErrorFormat("Fail to import data from file - {0}", strFilePath);
-                        File.Delete(strFilePath);
                     }
                     break;
                 default:

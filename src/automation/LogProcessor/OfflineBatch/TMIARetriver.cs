@@ -716,6 +716,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
                 if (iRows <= 0)
                 {
+                    sqlAdapter.Dispose();
+                    dsUpdateLog.Dispose();
                     return true;
                 }
                 
@@ -770,6 +772,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     {
                         m_log.Error("[TMIARetriver]: QueryCnCDB() failed", e);
                         strTMIA_Json = null;
+                        iEngLookUpRet = TMIAErrorCode.TMIA_ERR_COMM_UNKNOWN_EXCEPTION;
                     }
 
 
@@ -885,6 +888,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
                 if (tempLogRows <= 0)
                 {
+                    sqlAdapter.Dispose();
+                    dsTempCnCLog.Dispose();
                     return true;
                 }
 
@@ -925,6 +930,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     catch (Exception e)
                     {
                         m_log.Error("[TMIA Inventory] TMIA Lookup failed: {0}", e);
+                        iEngLookUpRet = TMIAErrorCode.TMIA_ERR_COMM_UNKNOWN_EXCEPTION;
                     }
 
                     if (iEngLookUpRet == (int)TMIAEngineWrapper.enErrCode.TMIA_ER_SUCC)

@@ -62,7 +62,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.ScheduleJobs
                                 string stream = QueryBifData(connPool, sBase);
                                 LogACKeyInfo(stream);
                                 GetProxySetting(connPool);
-                                PostToBIFConnect(BIFConnectURL, PrepareData("CALLEDOR", "2.0", stream));
+                                if (PostToBIFConnect(BIFConnectURL, PrepareData("CALLEDOR", "2.0", stream)) != (int)HttpStatusCode.OK)
+                                {
+                                    return result;
+                                }
                             }
                             String bifInfoXml = CommonRegistry.GetCalledorInstallPath();
                             bifInfoXml += "\\DebugLog\\BifInfo.xml";
@@ -666,6 +669,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.ScheduleJobs
         {
             int iStatusCode = 0;
             Byte[] raw_cdatalen = new Byte[50000];
+            CurlEasy easy = null;
             try
             {
                 Curl.GlobalInit(CurlInitFlag.All);
@@ -673,7 +677,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.ScheduleJobs
                 m_log.InfoFormat("{0}: CURL initialized successfully", MethodBase.GetCurrentMethod().Name);                
 
 
-                CurlEasy easy = new CurlEasy();
+                easy = new CurlEasy();
                 easy.SetOpt(CurlOption.Url, strBifUrl.ToString()); 
                 easy.SetOpt(CurlOption.Post, 1);                
                 easy.SetOpt(CurlOption.SslVerifyPeer, 1);
@@ -721,13 +725,19 @@ namespace AlmeZo.CALLEDOR.LogProcessor.ScheduleJobs
                 m_log.InfoFormat("CURL perform return code {0}", (int)result);
 
                 easy.GetInfo(CurlInfo.ResponseCode, ref iStatusCode);
-
-                Curl.GlobalCleanup();
             }
             catch (Exception ex)
             {
                 m_log.InfoFormat("{0}: CURL failed to initialize, exception ({1})", MethodBase.GetCurrentMethod().Name, ex.Message);
-            }            
+            }
+            finally
+            {
+                if (easy != null)
+                {
+                    easy.Dispose();
+                }
+                Curl.GlobalCleanup();
+            }
 
             return iStatusCode;
         }
