@@ -191,7 +191,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             return string.Empty;
         }
 
-        private string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (string.IsNullOrEmpty(value))
             {
@@ -382,10 +382,17 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                 if (foundNodes.Exists(match))
                     return null;
 
+                //A top-level user: the start node is not on a circle
+                if (currNode.dnManager == string.Empty)
+                    return null;
+
                 foreach (Node node in allNodes)
                 {
                     if (currNode.dnManager == node.dnMe)
                     {
+                        //A circle that the start node only leads into
+                        if (circleNode.Contains(node))
+                            return null;
                         circleNode.Add(node);
                         currNode = node;
                         break;

@@ -102,6 +102,19 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             // A title over 128 characters drops the extra info row, not the user.
             Assert.Empty(Database.Rows("select * from tb_AD_UserExtraInfo_B where Guid = '0B7A1C10-0000-4000-8000-000000000307'"));
             Assert.Equal(new object[] { 0, true, DBNull.Value }, Setting(4));
+
+            // Without the filter file the default filter applies.
+            Database.Execute("update tb_ADServiceSetting set LastUpdateTime = null");
+            File.Move("ADUserSyncFilter.config", "ADUserSyncFilter.config.off");
+            try
+            {
+                Assert.True(new ADUserSyncScheduler().ScheduleDataSync());
+            }
+            finally
+            {
+                File.Move("ADUserSyncFilter.config.off", "ADUserSyncFilter.config");
+            }
+            Assert.Equal(9, Database.Rows("select * from v_AD_AllUserTmp").Count);
         }
 
         [Fact]
@@ -138,7 +151,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             Assert.True(new ADGroupSyncScheduler().ScheduleDataSync());
 
             Assert.Equal("B", InUse());
-            Assert.Equal(new[] { "Backend Devs|corp.example.com|False", "Engineers|corp.example.com|True", "Sales Team|sales.corp.example.com|False" },
+            Assert.Equal(new[] { "Backend Devs (Core)|corp.example.com|False", "Engineers|corp.example.com|True", "Sales Team|sales.corp.example.com|False" },
                 Database.Rows("select Name, Domain, IsScheduled from tb_AD_Group_B order by Name").Select(r => string.Join("|", r)));
 
             Server("corp.example.com", null, CorpAdmin, "P@ssw0rd!", 6);
@@ -148,6 +161,36 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             Assert.Equal(new[] { "0B7A1C10-0000-4000-8000-000000000302", "0B7A1C10-0000-4000-8000-000000000303", "0B7A1C10-0000-4000-8000-000000000304" },
                 Database.Rows("select UserGuid from tb_AD_GroupMember_A where GroupGuid = '" + engineers + "' order by 1").Select(r => r[0]));
             Assert.Equal(3, Database.Rows("select * from tb_AD_Group_A").Count);
+        }
+
+        [Fact]
+        public void GroupAndMemberSyncsFailWhenTheDirectoryOrTheDatabaseFails()
+        {
+            Server("corp.example.com", null, CorpAdmin, "P@ssw0rd!", 5);
+            WithoutFunction("sp_AD_SyncScheduleGroupList", () => Assert.False(new ADGroupSyncScheduler().ScheduleDataSync()));
+            Assert.Equal(new object[] { 1, false, DBNull.Value }, Setting(5));
+
+            Server("corp.example.com", null, CorpAdmin, "wrong", 6);
+            Assert.False(new ADGroupMembersSyncScheduler().ScheduleDataSync());
+            Assert.Equal(new object[] { 1, false, DBNull.Value }, Setting(6));
+
+            Database.Execute(string.Format("update tb_ADServiceSetting set Password = '{0}' where ServerType = 6", new EncryptDecrypt().NewEncryptStr("P@ssw0rd!")));
+            WithoutFunction("sp_AD_QueryScheduleGroupList", () => Assert.False(new ADGroupMembersSyncScheduler().ScheduleDataSync()));
+            Assert.Equal(new object[] { 1, false, DBNull.Value }, Setting(6));
+            Assert.Equal("A", InUse());
+        }
+
+        static void WithoutFunction(string name, Action sync)
+        {
+            Database.Execute("alter function " + name + " rename to " + name + "_off");
+            try
+            {
+                sync();
+            }
+            finally
+            {
+                Database.Execute("alter function " + name + "_off rename to " + name);
+            }
         }
 
         [Fact]

@@ -85,6 +85,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                 else
                 {
                     m_log.InfoFormat("[ADUserSync]: AD search filter does not in {0}!!", AD_QUERY_STRING_FILENAME);
+                    adFilterstring = DEFAULT_AD_QUERY_STRING;
                 }
             }
             catch (System.Exception ex)
@@ -735,6 +736,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
         {
             bool bRet = true;
             ADServerWrapper adServer = null;
+            SearchResultCollection results = null;
             
             // for tb_AD_AllUserTmp_A/B
             DataTable dtAllUser = null;
@@ -781,7 +783,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     @"userPrincipalName",
                     @"displayName"
                 };
-                SearchResultCollection results = adServer.QueryADUserObj(m_strADFilter,
+                results = adServer.QueryADUserObj(m_strADFilter,
                     properties, m_iAD_PageSize);
                 if (results == null)
                 {
@@ -865,6 +867,11 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     adServer.Dispose();
                 }
 
+                if (results != null)
+                {
+                    results.Dispose();
+                }
+
                 // Release data tables
                 ResetDataTables(ref dtAllUser, ref dtProxyMail, ref dtExtraInfo);
             }
@@ -920,7 +927,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             }
             catch (System.Exception ex)
             {
-                m_log.Debug(@"[ADUserSync]: UpdateServerSetting() failed! ", ex);
+                m_log.Error(@"[ADUserSync]: UpdateServerSetting() failed! ", ex);
             }
 
             m_log.Debug(@"[ADUserSync]: End to update server setting table.");
@@ -963,7 +970,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                                                 //2 examples:
                                                 //A) the count value of difference of days = 1 (cross one 00:00 AM)
                                                 //B) within one day : the count value of difference of days = 0
-                                                @"(IntervalInHours = 24 AND CONVERT(VARCHAR(8),GETDATE(),101) > CONVERT(VARCHAR(8),LastUpdateTime,101) AND " +
+                                                @"(IntervalInHours = 24 AND CONVERT(VARCHAR(10),GETDATE(),120) > CONVERT(VARCHAR(10),LastUpdateTime,120) AND " +
                                                 @"CONVERT(VARCHAR(8),GETDATE(),108) >= (SELECT Value FROM tb_SystemConfiguration WHERE Name = 'm_timeADSyncStart'))) "; //3)
                     cmd = new SqlCommand(cmdString, conn.SqlConn);
                     reader = cmd.ExecuteReader();

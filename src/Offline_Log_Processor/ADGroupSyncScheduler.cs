@@ -150,8 +150,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                 }
                 if (iCountOfWorkerSuccess > 0)
                 {
-                    merge_tb_AD_Group();
-                    ret = true;
+                    ret = merge_tb_AD_Group();
                 }
                 else
                 {
@@ -171,6 +170,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             bool ret = true;
             ADServerWrapper adWrapper = null;
+            SearchResultCollection rsc = null;
             DataTable dt_v_AD_Group = null;
             
             DateTime begin = System.DateTime.Now;
@@ -197,7 +197,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                                                     ADPropertyKeyStruct.cn, 
                                                     ADPropertyKeyStruct.distinguishedName};
 
-                SearchResultCollection rsc = adWrapper.QueryADUserObj(m_strADFilter, aryADAttributesWantList, m_iAD_PageSize);
+                rsc = adWrapper.QueryADUserObj(m_strADFilter, aryADAttributesWantList, m_iAD_PageSize);
 
                 if (rsc == null)
                 {
@@ -220,6 +220,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                         ADProperty prop = AnalyzeResult(rs.Properties);
                         if (prop.bValid == true)
                         {
+                            iUserAvailableCount++;
                             #region v_AD_Group
                             DataRow row_AD_Group = dt_v_AD_Group.NewRow();
                             row_AD_Group[tb_AD_Group_schema.GUID] = prop.objectGUID;
@@ -276,6 +277,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             {
                 #region release
                 if (adWrapper != null) adWrapper.Dispose();
+                if (rsc != null) rsc.Dispose();
                 ResetDataTable(ref dt_v_AD_Group);
                 #endregion
             }

@@ -5,9 +5,9 @@
 -- (pg_cast belongs to this database only; needs the superuser).
 UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype;
 
--- CONVERT(VARCHAR(n), x, style) for the date styles the code uses: 101 mm/dd/yyyy, 108 hh:mi:ss, 120 yyyy-mm-dd hh:mi:ss.
+-- CONVERT(VARCHAR(n), x, style) for the date styles the code uses: 108 hh:mi:ss, 120 yyyy-mm-dd hh:mi:ss.
 CREATE OR REPLACE FUNCTION public.tsql_convert(n int, x timestamp, style int) RETURNS varchar AS $$
-    SELECT left(to_char(x, CASE style WHEN 101 THEN 'MM/DD/YYYY' WHEN 108 THEN 'HH24:MI:SS' ELSE 'YYYY-MM-DD HH24:MI:SS' END), n);
+    SELECT left(to_char(x, CASE style WHEN 108 THEN 'HH24:MI:SS' ELSE 'YYYY-MM-DD HH24:MI:SS' END), n);
 $$ LANGUAGE sql IMMUTABLE;
 
 -- DATEADD(hh, n, x), the only part the code's T-SQL uses.

@@ -37,6 +37,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
     public class ADServerWrapper : IDisposable
     {
         private static readonly ILog m_log = LogManager.GetLogger(typeof(ADServerWrapper));
+        /// <summary>Results a page, so that a search is not cut at the server's size limit.</summary>
+        private const int PageSize = 1000;
         private readonly string m_host;
         private readonly string m_userName;
         private readonly string m_password;
@@ -72,9 +74,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
         {
             try
             {
-                foreach (SearchResult crossRef in FindCrossRefs())
+                using (SearchResultCollection crossRefs = FindCrossRefs())
                 {
-                    DomainNetBIOSNameMap[crossRef.Properties["dnsRoot"][0].ToString()] = crossRef.Properties["nETBIOSName"][0].ToString();
+                    foreach (SearchResult crossRef in crossRefs)
+                    {
+                        DomainNetBIOSNameMap[crossRef.Properties["dnsRoot"][0].ToString()] = crossRef.Properties["nETBIOSName"][0].ToString();
+                    }
                 }
                 return DomainNetBIOSNameMap.Count > 0;
             }
@@ -116,17 +121,19 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
             {
                 new ADOrganizationalUnit { DN = domainDN, Name = domainDN, ParentDN = null, Guid = string.Empty },
             };
-            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=organizationalUnit)"))
+            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=organizationalUnit)") { PageSize = PageSize })
+            using (SearchResultCollection results = searcher.FindAll())
             {
-                foreach (SearchResult r in searcher.FindAll())
+                foreach (SearchResult r in results)
                 {
                     string dn = r.Properties["distinguishedName"][0].ToString();
                     units.Add(new ADOrganizationalUnit { DN = dn, Name = r.Properties["ou"][0].ToString(), ParentDN = ParentOf(dn), Guid = GuidOf(r) });
                 }
             }
-            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=computer)"))
+            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=computer)") { PageSize = PageSize })
+            using (SearchResultCollection results = searcher.FindAll())
             {
-                foreach (SearchResult r in searcher.FindAll())
+                foreach (SearchResult r in results)
                 {
                     string dn = r.Properties["distinguishedName"][0].ToString();
                     OuComputerList.Add(new ADComputer
@@ -211,14 +218,17 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
             {
                 using (ADServerWrapper server = new ADServerWrapper(m_adConnectInfo["SERVERURL"], m_adConnectInfo["USERNAME"], m_adConnectInfo["PASSWORD"]))
                 {
-                    foreach (SearchResult crossRef in server.FindCrossRefs())
+                    using (SearchResultCollection crossRefs = server.FindCrossRefs())
                     {
-                        servers.Add(new Dictionary<string, string>
+                        foreach (SearchResult crossRef in crossRefs)
                         {
-                            { "SERVERURL", crossRef.Properties["dnsRoot"][0].ToString() },
-                            { "USERNAME", m_adConnectInfo["USERNAME"] },
-                            { "PASSWORD", m_adConnectInfo["PASSWORD"] },
-                        });
+                            servers.Add(new Dictionary<string, string>
+                            {
+                                { "SERVERURL", crossRef.Properties["dnsRoot"][0].ToString() },
+                                { "USERNAME", m_adConnectInfo["USERNAME"] },
+                                { "PASSWORD", m_adConnectInfo["PASSWORD"] },
+                            });
+                        }
                     }
                 }
             }

@@ -330,19 +330,19 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
         private string composeFilterwithDN(string dn)
         {
-            string filter = string.Format(m_strADFilter, dn);
+            string filter = string.Format(m_strADFilter, ADCircleFinder.EscapeLdapFilterValue(dn));
             return filter;
         }
 
         private string composeFilterForSearchingGroup(string dn)
         {
-            string filter = string.Format(DEFAULT_AD_QUERY_STRING_GROUP_RECURSIVELY, dn);
+            string filter = string.Format(DEFAULT_AD_QUERY_STRING_GROUP_RECURSIVELY, ADCircleFinder.EscapeLdapFilterValue(dn));
             return filter;
         }
 
         private string composeFilterForSearchingUser(string dn)
         {
-            string filter = string.Format(DEFAULT_AD_QUERY_STRING_USER_RECURSIVELY, dn);
+            string filter = string.Format(DEFAULT_AD_QUERY_STRING_USER_RECURSIVELY, ADCircleFinder.EscapeLdapFilterValue(dn));
             return filter;
         }
 
@@ -409,6 +409,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             catch (Exception exp)
             {
                 m_log.Error("[ADGroupMembersSync]: Call sp_AD_QueryScheduleGroupList failed !!\n" + exp.ToString());
+                throw;
             }
 
             return needSyncDicByDomain;
@@ -481,7 +482,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
                         }
 
-                        results = null;
+                        results.Dispose();
                     }
                     else
                     {
@@ -534,7 +535,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
                         }
 
-                        results = null;
+                        results.Dispose();
                     }
                     else
                     {
@@ -627,6 +628,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                                 throw e;
                             }
                         }///end of foreach, each domain
+                    }
+                    else
+                    {
+                        throw new Exception("[ADGroupMembersSync]: Unable to connect to the AD server");
                     }
                 }
 

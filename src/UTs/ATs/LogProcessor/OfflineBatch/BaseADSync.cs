@@ -100,7 +100,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 									"(FailType > 0 OR " +
 									"LastUpdateTime IS NULL OR " +
 									"(DATEADD(hh, IntervalInHours, LastUpdateTime) < GETDATE()) OR " +
-									"(IntervalInHours = 24 AND CONVERT(VARCHAR(8),GETDATE(),101) > CONVERT(VARCHAR(8),LastUpdateTime,101) AND " +
+									"(IntervalInHours = 24 AND CONVERT(VARCHAR(10),GETDATE(),120) > CONVERT(VARCHAR(10),LastUpdateTime,120) AND " +
 										"CONVERT(VARCHAR(8),GETDATE(),108) >= (SELECT Value FROM tb_SystemConfiguration WHERE Name = 'm_timeADSyncStart'))) ";
 					string SqlStr = string.Format(strSql, (short)type);
 
