@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using AlmeZo.CALLEDOR.Utilities;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
@@ -20,7 +21,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
         {
             int dbPoolMin_ = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMin", 10);
             int dbPoolMax_ = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMax", 200);
-            int dbPoolMax_Ray = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMax", 50);
+            int dbPoolMax_Ray = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMaxRay", 50);
 
             Logger.Instance.Debug(string.Format("WEB_APP_VIRTUAL_PATH : [{0}], SYSTEM_DATABASE_CONNECTION_STRING : [{1}]",
                                                 "/WebApp",
@@ -31,6 +32,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             connPool_ = new TmConnectionPool(dbPoolMax_, dbPoolMin_, dbPoolMax_Ray, cs);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static ConnectionPoolSingleton Instance()
         {
             if (null == s_connPool)

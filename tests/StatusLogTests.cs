@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -25,13 +26,24 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
             Thread thread = new Thread(reader.Run);
             thread.Start();
             bool finished = done.WaitOne(TimeSpan.FromSeconds(30));
+
+            // The reader goes on after the queue could not be read for a moment.
+            string folder = Path.Combine(Environment.GetEnvironmentVariable("CALLEDOR_MSMQ_ROOT"), status.QueueName.ToLower());
+            Directory.Move(folder, folder + ".away");
+            Thread.Sleep(1000);
+            Directory.Move(folder + ".away", folder);
+            done.Reset();
+            Database.Send(status.QueueName, "1002,1,0", new Mcp().Str(401, "agent-3").Int32(402, 3).Host());
+            bool finishedAgain = done.WaitOne(TimeSpan.FromSeconds(30));
             exit.Set();
             thread.Join();
 
             Assert.True(finished);
+            Assert.True(finishedAgain);
             var rows = Database.Rows("select ProductGuid, Status, PatternVersion from tb_ProductStatus order by 1");
             Assert.Equal(new object[] { "agent-1", 1, 3000000000L }, rows[0]);
             Assert.Equal(new object[] { "agent-2", 260, DBNull.Value }, rows[1]);
+            Assert.Equal("agent-3", rows[2][0]);
         }
     }
 }

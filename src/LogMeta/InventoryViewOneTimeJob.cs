@@ -38,6 +38,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
                     prm_Result.Value = 0;
                     prm_Result.Direction = ParameterDirection.ReturnValue;
                     smd.ExecuteNonQuery();
+                    smd.Dispose();
                     ret = Convert.ToInt32(prm_Result.Value); 
                     if(ret != 0)
                     {

@@ -163,7 +163,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 
 				TryConnectDatabase(connPool);
 
-				LogProcessor.SQLInfo.DetectSQLLan(connPool.GetConnection().SqlConn);
+				using (IAutoConn conn = connPool.GetConnection())
+				{
+					LogProcessor.SQLInfo.DetectSQLLan(conn.SqlConn);
+				}
 
 				//Connection pool performance measurement
 				LogProcessor.PerfMeasurement.ConnectionPoolCounter connCounter = new AlmeZo.CALLEDOR.LogProcessor.PerfMeasurement.ConnectionPoolCounter();
@@ -413,6 +416,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 					spCommand.Parameters.Add(sqlParam);
 
 					spCommand.ExecuteNonQuery();
+					spCommand.Dispose();
 
 					string amTableInUse = sqlParam.Value.ToString();
 					Logger.Instance.InfoFormat("CheckADSyncABTable: m_ADTableInUse={0}", amTableInUse);

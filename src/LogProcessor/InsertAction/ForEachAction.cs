@@ -112,7 +112,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
 				}
 			}
 
-			if (!currentMsg.Elements.Contains(m_pathChain[m_pathChain.Count - 1]))
+			if (currentMsg == null || !currentMsg.Elements.Contains(m_pathChain[m_pathChain.Count - 1]))
 			{
 				if (m_required)
 				{ throw new LogFieldNotFoundException("Required group " + m_path + " is not found in the log."); }

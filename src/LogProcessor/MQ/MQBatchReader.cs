@@ -112,10 +112,18 @@ namespace AlmeZo.CALLEDOR.LogProcessor
                 MQMessageHandlerFactory handlers = new MQMessageHandlerFactory(m_logMetaFile, new TmDataTableFactory(m_logMetaFile, m_connPool));
                 while (!m_exitEvent.WaitOne(0))
                 {
-                    MessageCollection batch = m_queue.ReadBatch(m_batchReadInterval, m_batchReadMaxLogs, m_exitEvent, null);
-                    if (batch.Count > 0)
+                    try
                     {
-                        new BatchLogWorker(handlers, m_connPool.GetConnection()).Run(batch);
+                        MessageCollection batch = m_queue.ReadBatch(m_batchReadInterval, m_batchReadMaxLogs, m_exitEvent, null);
+                        if (batch.Count > 0)
+                        {
+                            new BatchLogWorker(handlers, m_connPool.GetConnection()).Run(batch);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Instance.Warn("Unable to read or write a batch of " + m_queue.QueueName, e);
+                        m_exitEvent.WaitOne(m_batchReadInterval);
                     }
                 }
             }

@@ -19,7 +19,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
         {
             if (throttleLimit < 0)
             {
-                throw new System.ArgumentOutOfRangeException("limit must not be negative.");
+                throw new System.ArgumentOutOfRangeException("throttleLimit", "limit must not be negative.");
             }
             s_limit = throttleLimit;
         }

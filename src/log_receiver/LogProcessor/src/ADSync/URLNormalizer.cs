@@ -20,7 +20,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor {
 				string strRequest = string.Empty;
 				switch (row.Table.TableName.ToLower()) {
 					case "tb_websecuritylog":
-						if (!(row.IsNull("SLF_URLCorrelationKey") && row["SLF_URLCorrelationKey"].ToString().Length != 0)
+						if (!(!row.IsNull("SLF_URLCorrelationKey") && row["SLF_URLCorrelationKey"].ToString().Length != 0)
 							&& !row.IsNull("SLF_ObjectNameURL")) {
 							strRequest = row["SLF_ObjectNameURL"].ToString();
 							AppendURLCorrelationKey(ref strRequest, ref row);

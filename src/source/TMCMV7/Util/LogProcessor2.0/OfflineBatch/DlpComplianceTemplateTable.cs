@@ -292,7 +292,18 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             foreach (string strLanguageCode in listLanguageCodes)
             {
-                using (StreamReader sr = new StreamReader(new FileStream(string.Format(@"{0}\{1}\{2}", strRelatedPath, strLanguageCode, strTemplateFile), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                StreamReader srLanguage;
+                try
+                {
+                    srLanguage = new StreamReader(new FileStream(string.Format(@"{0}\{1}\{2}", strRelatedPath, strLanguageCode, strTemplateFile), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                }
+                catch (IOException e)
+                {
+                    // a language without its file: the other languages are still written
+                    Logger.Instance.Warn(e);
+                    continue;
+                }
+                using (StreamReader sr = srLanguage)
                 {
                     XPathDocument xDlpClc = LoadXPathDocument(sr);
                     XPathNodeIterator iter;
@@ -392,7 +403,18 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             foreach (string strLanguageCode in listLanguageCodes)
             {
-                using (StreamReader sr = new StreamReader(new FileStream(string.Format(@"{0}\{1}\{2}", strRelatedPath, strLanguageCode, strTemplateFile), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                StreamReader srLanguage;
+                try
+                {
+                    srLanguage = new StreamReader(new FileStream(string.Format(@"{0}\{1}\{2}", strRelatedPath, strLanguageCode, strTemplateFile), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                }
+                catch (IOException e)
+                {
+                    // a language without its file: the other languages are still written
+                    Logger.Instance.Warn(e);
+                    continue;
+                }
+                using (StreamReader sr = srLanguage)
                 {
                     XPathDocument xDlpClc = LoadXPathDocument(sr);
                     XPathNodeIterator iter = xDlpClc.CreateNavigator().Select("//complianceTemplates/template");
