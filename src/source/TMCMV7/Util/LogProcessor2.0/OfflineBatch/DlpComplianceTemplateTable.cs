@@ -277,6 +277,22 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
         }
 
         /// <summary>
+        /// The file of one language; null when it cannot be opened, so that the other languages are still written.
+        /// </summary>
+        private StreamReader OpenLocalizedFile(string strRelatedPath, string strLanguageCode, string strTemplateFile)
+        {
+            try
+            {
+                return new StreamReader(new FileStream(string.Format(@"{0}\{1}\{2}", strRelatedPath, strLanguageCode, strTemplateFile), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            }
+            catch (IOException e)
+            {
+                Logger.Instance.Warn(e);
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Synchronize Identifier Table with the DLP CLC file in other languages.
         /// </summary>
         /// <param name="strRelatedPath">Related files path</param>
@@ -292,19 +308,12 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             foreach (string strLanguageCode in listLanguageCodes)
             {
-                StreamReader srLanguage;
-                try
+                using (StreamReader sr = OpenLocalizedFile(strRelatedPath, strLanguageCode, strTemplateFile))
                 {
-                    srLanguage = new StreamReader(new FileStream(string.Format(@"{0}\{1}\{2}", strRelatedPath, strLanguageCode, strTemplateFile), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                }
-                catch (IOException e)
-                {
-                    // a language without its file: the other languages are still written
-                    Logger.Instance.Warn(e);
-                    continue;
-                }
-                using (StreamReader sr = srLanguage)
-                {
+                    if (sr == null)
+                    {
+                        continue;
+                    }
                     XPathDocument xDlpClc = LoadXPathDocument(sr);
                     XPathNodeIterator iter;
                     // User-defined dictionaries
@@ -403,19 +412,12 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             foreach (string strLanguageCode in listLanguageCodes)
             {
-                StreamReader srLanguage;
-                try
+                using (StreamReader sr = OpenLocalizedFile(strRelatedPath, strLanguageCode, strTemplateFile))
                 {
-                    srLanguage = new StreamReader(new FileStream(string.Format(@"{0}\{1}\{2}", strRelatedPath, strLanguageCode, strTemplateFile), FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                }
-                catch (IOException e)
-                {
-                    // a language without its file: the other languages are still written
-                    Logger.Instance.Warn(e);
-                    continue;
-                }
-                using (StreamReader sr = srLanguage)
-                {
+                    if (sr == null)
+                    {
+                        continue;
+                    }
                     XPathDocument xDlpClc = LoadXPathDocument(sr);
                     XPathNodeIterator iter = xDlpClc.CreateNavigator().Select("//complianceTemplates/template");
                     if (iter == null)
