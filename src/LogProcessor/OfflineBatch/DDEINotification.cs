@@ -152,7 +152,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             catch (Exception ex)
             {
                 m_log.Error("[DDEINotification]: IsNeedToDoTsak() Failed", ex);
-            
+                throw;
             }
             finally
             {
