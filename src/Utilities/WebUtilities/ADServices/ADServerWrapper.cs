@@ -38,7 +38,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
     {
         private static readonly ILog m_log = LogManager.GetLogger(typeof(ADServerWrapper));
         /// <summary>Results a page, so that a search is not cut at the server's size limit.</summary>
-        private const int PageSize = 1000;
+        private const int SearchPageSize = 1000;
         private readonly string m_host;
         private readonly string m_userName;
         private readonly string m_password;
@@ -121,7 +121,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
             {
                 new ADOrganizationalUnit { DN = domainDN, Name = domainDN, ParentDN = null, Guid = string.Empty },
             };
-            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=organizationalUnit)") { PageSize = PageSize })
+            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=organizationalUnit)") { PageSize = SearchPageSize })
             using (SearchResultCollection results = searcher.FindAll())
             {
                 foreach (SearchResult r in results)
@@ -130,7 +130,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
                     units.Add(new ADOrganizationalUnit { DN = dn, Name = r.Properties["ou"][0].ToString(), ParentDN = ParentOf(dn), Guid = GuidOf(r) });
                 }
             }
-            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=computer)") { PageSize = PageSize })
+            using (DirectorySearcher searcher = new DirectorySearcher(Entry("LDAP://" + m_host + "/" + domainDN), "(objectCategory=computer)") { PageSize = SearchPageSize })
             using (SearchResultCollection results = searcher.FindAll())
             {
                 foreach (SearchResult r in results)
