@@ -10,7 +10,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
         private IBatchHandlerFactory m_handlerFactory;
         private IDataTableFactory m_tableFactory;
 
-        private int m_bulkTimeoutSec = 0x7fffffff; //Int32.MaxValue;
+        private int m_bulkTimeoutSec = Int32.MaxValue;
 
         public BatchInsertDispatcher(IConnectionPool connpool, string filename)
         {

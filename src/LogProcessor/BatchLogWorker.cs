@@ -14,7 +14,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
         private IBatchHandlerFactory m_handlerFactory;
         private IAutoConn m_conn;
 
-        private int m_bulkTimeoutSec = 0x7fffffff; //Int32.MaxValue;
+        private int m_bulkTimeoutSec = Int32.MaxValue;
 
         public BatchLogWorker(IBatchHandlerFactory handlerFactory, IAutoConn conn)
         {
