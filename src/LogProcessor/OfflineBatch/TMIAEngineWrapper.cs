@@ -63,13 +63,13 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
     public class TMIAVer
     {
         private UInt32 ui32Major;
-        private UInt32 ui32Miner;
+        private UInt32 ui32Minor;
         private UInt32 ui32BuildNo;
 
         public TMIAVer()
         {
             ui32Major = 0;
-            ui32Miner = 0;
+            ui32Minor = 0;
             ui32BuildNo = 0;
         }
 
@@ -79,10 +79,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             set { ui32Major = value; }
         }
 
-        public UInt32 Miner
+        public UInt32 Minor
         {
-            get { return ui32Miner; }
-            set { ui32Miner = value; }
+            get { return ui32Minor; }
+            set { ui32Minor = value; }
         }
 
         public UInt32 Build
@@ -257,7 +257,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             if (iCode == TMIAErrorCode.TMIA_SUCCESS)
             {
                 ver.Major = TMIAVersion;
-                ver.Miner = TMIAMinor;
+                ver.Minor = TMIAMinor;
                 ver.Build = TMIABuild;
             }
             return iCode;
@@ -273,16 +273,16 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             if (iCode == TMIAErrorCode.TMIA_SUCCESS)
             {
                 ver.Major = TMIAVersion;
-                ver.Miner = TMIAMinor;
+                ver.Minor = TMIAMinor;
                 ver.Build = TMIABuild;
             }
             return iCode;
         }
 
-        public void SetCallBackFun(fnType_CB_TMIA_LOG_FUNC f1, fnType_CB_TMIA_LOG_CHECK f2)
+        public void SetCallBackFun(fnType_CB_TMIA_LOG_FUNC logCallback, fnType_CB_TMIA_LOG_CHECK logCheckCallback)
         {
-            m_FUN_LOG_CB = f1;
-            m_FUN_LOG_CHECK_CB = f2;
+            m_FUN_LOG_CB = logCallback;
+            m_FUN_LOG_CHECK_CB = logCheckCallback;
         }
 
         public bool Initial(bool bEnableDebugLog)

@@ -399,10 +399,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                 else
                 {
 
-                    bool bReverSuccess = false;
+                    bool bRevertSuccess = false;
                     try
                     {
-                        bReverSuccess = m_EngineCtrl.RollbackEngine();
+                        bRevertSuccess = m_EngineCtrl.RollbackEngine();
 
                     }
                     catch (Exception e)
@@ -410,7 +410,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                         m_log.Error("[TMIARetriver]: [!!FATAL!!] Can't rollback TMIA Engine properly", e);
                     }
 
-                    if (bReverSuccess == true)
+                    if (bRevertSuccess == true)
                     {
                         //
                         // In severe case, old engine will be invalid.
@@ -632,10 +632,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             TMIAVer tEngVer = new TMIAVer();
 
             iRet = m_TMIAEngine.GetEngineVer(ref tEngVer);
-            m_log.InfoFormat("[TMIARetriver]: Engine  version: {0}.{1}.{2}, RetCode:{3}", tEngVer.Major, tEngVer.Miner, tEngVer.Build, iRet);
+            m_log.InfoFormat("[TMIARetriver]: Engine  version: {0}.{1}.{2}, RetCode:{3}", tEngVer.Major, tEngVer.Minor, tEngVer.Build, iRet);
 
             iRet = m_TMIAEngine.GetPatternVer(ref tPtnVer);
-            m_log.InfoFormat("[TMIARetriver]: Pattern version: {0}.{1}.{2}, RetCode:{3}", tPtnVer.Major, tPtnVer.Miner, tPtnVer.Build, iRet);
+            m_log.InfoFormat("[TMIARetriver]: Pattern version: {0}.{1}.{2}, RetCode:{3}", tPtnVer.Major, tPtnVer.Minor, tPtnVer.Build, iRet);
         }
 
         private string GetDBpath()
