@@ -300,23 +300,23 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
         private void BulkInsert(ref IAutoConn conn, ref DataTable dt_v_AD_GroupMember)
         {
             m_log.Info("[ADGroupMembersSync]: insert data of dbo.tb_AD_GroupMember");
-            using (SqlBulkCopy bulkcopyEXT = new SqlBulkCopy(conn.SqlConn))
+            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn.SqlConn))
             {
-                bulkcopyEXT.BatchSize = 1000;
-                bulkcopyEXT.BulkCopyTimeout = m_iBulkInsert_Timeout;
+                bulkCopy.BatchSize = 1000;
+                bulkCopy.BulkCopyTimeout = m_iBulkInsert_Timeout;
                 if (m_ADTableInUse == "A")
                 {
-                    bulkcopyEXT.DestinationTableName = tb_AD_GroupMember_schema.dbo_tb_AD_GroupMember + "B";
+                    bulkCopy.DestinationTableName = tb_AD_GroupMember_schema.dbo_tb_AD_GroupMember + "B";
                 }
                 else
                 {
-                    bulkcopyEXT.DestinationTableName = tb_AD_GroupMember_schema.dbo_tb_AD_GroupMember + "A";
+                    bulkCopy.DestinationTableName = tb_AD_GroupMember_schema.dbo_tb_AD_GroupMember + "A";
                 }
 
-                bulkcopyEXT.ColumnMappings.Add(tb_AD_GroupMember_schema.GroupGUID, tb_AD_GroupMember_schema.GroupGUID);
-                bulkcopyEXT.ColumnMappings.Add(tb_AD_GroupMember_schema.UserGUID, tb_AD_GroupMember_schema.UserGUID);
+                bulkCopy.ColumnMappings.Add(tb_AD_GroupMember_schema.GroupGUID, tb_AD_GroupMember_schema.GroupGUID);
+                bulkCopy.ColumnMappings.Add(tb_AD_GroupMember_schema.UserGUID, tb_AD_GroupMember_schema.UserGUID);
 
-                bulkcopyEXT.WriteToServer(dt_v_AD_GroupMember);
+                bulkCopy.WriteToServer(dt_v_AD_GroupMember);
 
             }
         }
@@ -469,10 +469,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                                 //use memberguid to check whether it exists in dictionary
                                 if (!members.ContainsKey(ADp.guid))
                                 {
-                                    ADGroupMemberInfo groupmemeberinfo = new ADGroupMemberInfo();
-                                    groupmemeberinfo.groupguid = groupguid;
-                                    groupmemeberinfo.userguid = ADp.objectGUID;
-                                    members.Add(ADp.guid, groupmemeberinfo);
+                                    ADGroupMemberInfo groupMemberInfo = new ADGroupMemberInfo();
+                                    groupMemberInfo.groupguid = groupguid;
+                                    groupMemberInfo.userguid = ADp.objectGUID;
+                                    members.Add(ADp.guid, groupMemberInfo);
                                 }
                             }
                             else

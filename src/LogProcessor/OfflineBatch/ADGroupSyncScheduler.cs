@@ -135,12 +135,12 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                 List<Dictionary<string, string>> lADServers = afAdapter.GetAllServersInForest();
                 m_log.InfoFormat("[ADGroupSync]ADSyncAllWorker: Active AD server count: {0}", lADServers.Count);
                 int iCountOfWorkerSuccess = 0;
-                foreach (Dictionary<string, string> ztADServer in lADServers)
+                foreach (Dictionary<string, string> adServer in lADServers)
                 {
                     #region ADTreeWorker
-                    ADConnectInfo ztADConnectInfo = new ADConnectInfo(ztADServer);
-                    ret = ADSyncOneWorker(ztADConnectInfo);
-                    m_log.InfoFormat("[ADGroupSync]ADSyncAllWorker: Finish running ADSyncOneWorker(ADConnectInfo.Address={0}) Return {1}", ztADConnectInfo.Address, ret);
+                    ADConnectInfo adConnectInfo = new ADConnectInfo(adServer);
+                    ret = ADSyncOneWorker(adConnectInfo);
+                    m_log.InfoFormat("[ADGroupSync]ADSyncAllWorker: Finish running ADSyncOneWorker(ADConnectInfo.Address={0}) Return {1}", adConnectInfo.Address, ret);
                     #endregion
 
                     if (ret == true)
@@ -325,32 +325,32 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
         private void RemoveIfOverflowIn_AD_Group(ref DataTable t_dt_v_AD_Group)
         {
-            bool bnbnormal = true;
+            bool bNoAbnormalData = true;
             for (int iRow = t_dt_v_AD_Group.Rows.Count - 1; iRow >= 0; iRow--)
             {
                 DataRow rowRemove = t_dt_v_AD_Group.Rows[iRow];
 
                 if (rowRemove[tb_AD_Group_schema.GUID].ToString().Length > 36)
                 {
-                    bnbnormal = false;
+                    bNoAbnormalData = false;
                     m_log.ErrorFormat("[ADGroupSync]: {0} > 36, tb_AD_Group_schema.GUID: {1}", rowRemove[tb_AD_Group_schema.GUID].ToString().Length, rowRemove[tb_AD_Group_schema.GUID].ToString());
                     t_dt_v_AD_Group.Rows.Remove(rowRemove);
                 }
                 else if (rowRemove[tb_AD_Group_schema.Name].ToString().Length > 256)
                 {
-                    bnbnormal = false;
+                    bNoAbnormalData = false;
                     m_log.ErrorFormat("[ADGroupSync]: {0} > 256, tb_AD_Group_schema.Name: {1}", rowRemove[tb_AD_Group_schema.Name].ToString().Length, rowRemove[tb_AD_Group_schema.Name].ToString());
                     t_dt_v_AD_Group.Rows.Remove(rowRemove);
                 }
                 else if (rowRemove[tb_AD_Group_schema.DN].ToString().Length > 1024)
                 {
-                    bnbnormal = false;
+                    bNoAbnormalData = false;
                     m_log.ErrorFormat("[ADGroupSync]: {0} > 1024, tb_AD_Group_schema.DN: {1}", rowRemove[tb_AD_Group_schema.DN].ToString().Length, rowRemove[tb_AD_Group_schema.DN].ToString());
                     t_dt_v_AD_Group.Rows.Remove(rowRemove);
                 }
             }
 
-            if (bnbnormal)
+            if (bNoAbnormalData)
             {
                 m_log.Info("no abnormal data in tb_AD_Group");
             }

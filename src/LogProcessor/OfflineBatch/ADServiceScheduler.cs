@@ -605,19 +605,19 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
             foreach (KeyValuePair<string, Dictionary<string, string>> kv in dictDSMServerList)
             {
-                bool bDsmResule = false;
+                bool bDsmResult = false;
                 try
                 {
-                    bDsmResule = SyncWithDSMServer(kv.Key, dictDSMServerList[kv.Key], ref dictUpdateServerList);
+                    bDsmResult = SyncWithDSMServer(kv.Key, dictDSMServerList[kv.Key], ref dictUpdateServerList);
                 }
                 catch (Exception e)
                 {
-                    bDsmResule = false;
+                    bDsmResult = false;
                     m_log.DebugFormat("ADServiceScheduler: Exception = {0}.",e.ToString());
                 }
                 finally
                 {
-                    if (!bDsmResule)
+                    if (!bDsmResult)
                     {
                         nErrorCountOfServer++;
                     }
@@ -633,7 +633,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
             ref Dictionary<string, Dictionary<string, string>> dictDSMServerList)
         {
             string logMsg = string.Empty;
-            string strColunmName = string.Empty;
+            string strColumnName = string.Empty;
             string strServerType = string.Empty;
             string strServerID = string.Empty;
 
@@ -655,9 +655,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                     {
                         try
                         {
-                            EncryptDecrypt encryptDecrypt2 = new EncryptDecrypt();
+                            EncryptDecrypt encryptDecrypt = new EncryptDecrypt();
 
-                            string strPwd = encryptDecrypt2.NewDecryptStr(dtServerList.Rows[iRowIndex][iColIndex].ToString());
+                            string strPwd = encryptDecrypt.NewDecryptStr(dtServerList.Rows[iRowIndex][iColIndex].ToString());
                             record[dtServerList.Columns[iColIndex].ColumnName.ToUpper()] = strPwd;
                         }
                         catch (Exception ex)

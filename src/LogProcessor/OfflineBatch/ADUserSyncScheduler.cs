@@ -991,9 +991,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
                         if (password != null)
                         {
-                            EncryptDecrypt ed = new EncryptDecrypt();
+                            EncryptDecrypt encryptDecrypt = new EncryptDecrypt();
 
-                            m_adConnectInfo.Password = ed.NewDecryptStr(password);
+                            m_adConnectInfo.Password = encryptDecrypt.NewDecryptStr(password);
                         }
                         else
                         {

@@ -93,7 +93,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 
 			try
 			{
-				using (IAutoConn autoConn1 = m_dbConnPool.GetConnection())
+				using (IAutoConn autoConn = m_dbConnPool.GetConnection())
 				{
 					string strSql = "SELECT ID, ServerURL, Username, Password, ServerType FROM tb_ADServiceSetting " +
 									"WHERE ServerType = {0} AND IsEnable = 1 AND " +
@@ -104,7 +104,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 										"CONVERT(VARCHAR(8),GETDATE(),108) >= (SELECT Value FROM tb_SystemConfiguration WHERE Name = 'm_timeADSyncStart'))) ";
 					string SqlStr = string.Format(strSql, (short)type);
 
-					cmdSelect = new SqlCommand(SqlStr, autoConn1.SqlConn);					
+					cmdSelect = new SqlCommand(SqlStr, autoConn.SqlConn);					
 					dataReader = cmdSelect.ExecuteReader();
 
 					if (!dataReader.HasRows)
@@ -123,8 +123,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                         EnPassword = dataReader["Password"].ToString();
                         if (EnPassword != null)
                         {
-                            EncryptDecrypt aLib = new EncryptDecrypt();
-                            Password = aLib.NewDecryptStr(EnPassword);
+                            EncryptDecrypt encryptDecrypt = new EncryptDecrypt();
+                            Password = encryptDecrypt.NewDecryptStr(EnPassword);
                         }
 
                         m_adConnectInfoDic.Clear();
@@ -164,18 +164,18 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 			try
 			{
 
-				using (IAutoConn autoConn1 = m_dbConnPool.GetConnection())
+				using (IAutoConn autoConn = m_dbConnPool.GetConnection())
 				{
-					SqlCommand sqlCmd = new SqlCommand("sp_AD_CheckTableInUse", autoConn1.SqlConn);
+					SqlCommand sqlCmd = new SqlCommand("sp_AD_CheckTableInUse", autoConn.SqlConn);
 					sqlCmd.CommandType = CommandType.StoredProcedure;
 
-					SqlParameter param1 = new SqlParameter("@OUT_TABLE_IN_USE", SqlDbType.Char, 1);
-					param1.Direction = ParameterDirection.Output;
-					sqlCmd.Parameters.Add(param1);
+					SqlParameter param = new SqlParameter("@OUT_TABLE_IN_USE", SqlDbType.Char, 1);
+					param.Direction = ParameterDirection.Output;
+					sqlCmd.Parameters.Add(param);
 
 					sqlCmd.ExecuteNonQuery();
                     
-					m_ADTableInUse = param1.Value.ToString();
+					m_ADTableInUse = param.Value.ToString();
 					m_log.InfoFormat("[BaseADSync]: m_ADTableInUse:{0}", m_ADTableInUse);
 				}
 			}
@@ -218,10 +218,10 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
 			m_log.Info("[BaseADSync]: AD Sync Statistics:\n");
 
 			DateTime Now = System.DateTime.Now;
-			TimeSpan TimeSpam = Now.Subtract(dStart);
+			TimeSpan span = Now.Subtract(dStart);
 
 			string str = string.Format("Start: ({0}), End: ({1}), Span: ({2}:{3}:{4})\n",
-				dStart.ToString("hh:mm:ss"), Now.ToString("hh:mm:ss"), TimeSpam.Hours, TimeSpam.Minutes, TimeSpam.Seconds);
+				dStart.ToString("hh:mm:ss"), Now.ToString("hh:mm:ss"), span.Hours, span.Minutes, span.Seconds);
 			m_log.Info("[BaseADSync]: " + str);
 
 			str = string.Format("Total count from AD: {0}, (Invalid/Valid) = ({1}/{2})", iTotalCount, iInvalidCount, iValidCount);
@@ -232,7 +232,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
         {
             try
             {
-                using (IAutoConn autoConn1 = m_dbConnPool.GetConnection())
+                using (IAutoConn autoConn = m_dbConnPool.GetConnection())
                 {
                     m_log.Debug("[BaseADSync]: Start to update server setting table.");
                     SqlCommand cmdSql = new SqlCommand();
@@ -241,7 +241,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.OfflineBatch
                                                        bResult ? ", LastUpdateTime = GETDATE()" : string.Empty,
                                                        (short)type);
                     m_log.DebugFormat("ADServiceScheduler: SQL Cmd = {0}.", cmdSql.CommandText);
-                    cmdSql.Connection = autoConn1.SqlConn;
+                    cmdSql.Connection = autoConn.SqlConn;
                     cmdSql.CommandType = CommandType.Text;
                     cmdSql.ExecuteNonQuery();
                 }

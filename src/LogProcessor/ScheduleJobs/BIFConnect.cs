@@ -101,13 +101,13 @@ namespace AlmeZo.CALLEDOR.LogProcessor.ScheduleJobs
             try
             {
                 // log encrypted AC key here
-                EncryptDecrypt eng = new EncryptDecrypt();
+                EncryptDecrypt encryptDecrypt = new EncryptDecrypt();
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xmlResult);
                 XmlNodeList acNodeLst = doc.SelectNodes("/pr/products/product/ACs/AC");
                 foreach (XmlNode node in acNodeLst)
                 {
-                    node.Attributes["Key"].InnerText = eng.NewEncryptStr(node.Attributes["Key"].Value);
+                    node.Attributes["Key"].InnerText = encryptDecrypt.NewEncryptStr(node.Attributes["Key"].Value);
                 }
                 m_log.InfoFormat("BIFXml Info :{0}", doc.OuterXml);
             }
