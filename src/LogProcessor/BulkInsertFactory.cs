@@ -71,11 +71,11 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             while (itorCondition.MoveNext())
             {
                 Condition cd = new Condition();
-                XPathNavigator CCondition = itorCondition.Current;
-                cd.slfid = CCondition.GetAttribute("SLFID", "");
-                cd.comparison = CCondition.GetAttribute("if", "");
-                cd.value = CCondition.GetAttribute("value", "");
-                cd.type = CCondition.GetAttribute("type", "");
+                XPathNavigator conditionNode = itorCondition.Current;
+                cd.slfid = conditionNode.GetAttribute("SLFID", "");
+                cd.comparison = conditionNode.GetAttribute("if", "");
+                cd.value = conditionNode.GetAttribute("value", "");
+                cd.type = conditionNode.GetAttribute("type", "");
                 conditions.Add(cd);
             }
 

@@ -8,20 +8,20 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 {
     class ConnectionPoolSingleton
     {
-        private TmConnectionPool connPool_ = null;
+        private TmConnectionPool m_connPool = null;
 
         public TmConnectionPool ConnPool
         {
-            get { return connPool_; }
+            get { return m_connPool; }
         }
 
         private static ConnectionPoolSingleton s_connPool = null;
 
         public ConnectionPoolSingleton()
         {
-            int dbPoolMin_ = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMin", 10);
-            int dbPoolMax_ = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMax", 200);
-            int dbPoolMax_Ray = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMaxRay", 50);
+            int dbPoolMin = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMin", 10);
+            int dbPoolMax = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMax", 200);
+            int dbPoolMaxRay = (int)CALLEDORRegistry.GetValue("\\Package\\CALLEDOR\\LogProcessor", "DbPoolMaxRay", 50);
 
             Logger.Instance.Debug(string.Format("WEB_APP_VIRTUAL_PATH : [{0}], SYSTEM_DATABASE_CONNECTION_STRING : [{1}]",
                                                 "/WebApp",
@@ -29,7 +29,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             IConnectionString cs = new SystemConnectionStrings("/WebApp",
                                                                "db_CMConnectionString");
             Logger.Instance.Debug(string.Format("ConnectionString : [{0}]", cs));
-            connPool_ = new TmConnectionPool(dbPoolMax_, dbPoolMin_, dbPoolMax_Ray, cs);
+            m_connPool = new TmConnectionPool(dbPoolMax, dbPoolMin, dbPoolMaxRay, cs);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]

@@ -66,9 +66,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             string cmdString = string.Format(SELECT_TOP_0_FROM_TABLE, tablename);
             DataTable dt = new DataTable(tablename);
             SqlCommand exec = new SqlCommand(cmdString, conn);
-            SqlDataAdapter datareader = new SqlDataAdapter(exec);
-            datareader.Fill(dt);
-            datareader.FillSchema(dt, SchemaType.Mapped);
+            SqlDataAdapter adapter = new SqlDataAdapter(exec);
+            adapter.Fill(dt);
+            adapter.FillSchema(dt, SchemaType.Mapped);
             return dt;
         }
 

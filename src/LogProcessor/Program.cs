@@ -35,7 +35,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 			{
 				try
 				{
-					using (IAutoConn vsconn = connPool.GetConnection())
+					using (IAutoConn conn = connPool.GetConnection())
 					{
 					}
 				}
@@ -225,11 +225,11 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 
                 LogProcessor.OfflineBatch.ThreatIntelligenceInfo.SetConnectionPool(connPool);
 
-				MQMessageHandlerFactory messageHpanlerFactory = new MQMessageHandlerFactory(new NullMQMsgHandler());
-				createNonBatchQueueHandlers(messageHpanlerFactory);
+				MQMessageHandlerFactory messageHandlerFactory = new MQMessageHandlerFactory(new NullMQMsgHandler());
+				createNonBatchQueueHandlers(messageHandlerFactory);
 
 				MQOneByOneDispatcher mqOneByOneDispatcher = new MQOneByOneDispatcher(
-					messageHpanlerFactory, connPool);
+					messageHandlerFactory, connPool);
 
 				foreach (CALLEDORQueue q in tqInfo.NonBatchQueues)
 				{
@@ -371,13 +371,13 @@ namespace AlmeZo.CALLEDOR.LogProcessor
                 OfflineBatch.DlpComplianceTemplateTable table
                     = new OfflineBatch.DlpComplianceTemplateTable(location);
 
-                using (IAutoConn vconn = connPool.GetConnection())
+                using (IAutoConn conn = connPool.GetConnection())
                 {
-                    table.SyncComplianceTemplateSeverityLocalizationMapping(vconn.SqlConn, complianceMappingXmlFile);
-                    table.SyncComplianceTemplates(vconn.SqlConn);
-                    table.SyncLocalizedComplianceTemplates(vconn.SqlConn, complianceTemplateStringPath, complianceTemplateStringFilename);
-                    table.SyncIdentifiers(vconn.SqlConn);
-                    table.SyncLocalizedIdentifiers(vconn.SqlConn, complianceTemplateStringPath, complianceTemplateStringFilename);
+                    table.SyncComplianceTemplateSeverityLocalizationMapping(conn.SqlConn, complianceMappingXmlFile);
+                    table.SyncComplianceTemplates(conn.SqlConn);
+                    table.SyncLocalizedComplianceTemplates(conn.SqlConn, complianceTemplateStringPath, complianceTemplateStringFilename);
+                    table.SyncIdentifiers(conn.SqlConn);
+                    table.SyncLocalizedIdentifiers(conn.SqlConn, complianceTemplateStringPath, complianceTemplateStringFilename);
                 }
 
                 m_fswDlpClcWatcher = new FileSystemWatcher();
@@ -418,8 +418,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 					spCommand.ExecuteNonQuery();
 					spCommand.Dispose();
 
-					string amTableInUse = sqlParam.Value.ToString();
-					Logger.Instance.InfoFormat("CheckADSyncABTable: m_ADTableInUse={0}", amTableInUse);
+					string tableInUse = sqlParam.Value.ToString();
+					Logger.Instance.InfoFormat("CheckADSyncABTable: m_ADTableInUse={0}", tableInUse);
 				}
 			}
 			catch (Exception ex)
@@ -501,12 +501,12 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 		{
 			try
 			{
-				using (IAutoConn vsconn = connPool.GetConnection())
+				using (IAutoConn conn = connPool.GetConnection())
 				{
 					using (System.Data.SqlClient.SqlCommand query = new System.Data.SqlClient.SqlCommand())
 					{
 						query.CommandText = "select SYS_SystemID from tb_SystemInfo";
-						query.Connection = vsconn.SqlConn;
+						query.Connection = conn.SqlConn;
 						query.CommandType = System.Data.CommandType.Text;
 						string cmGuid = (string)query.ExecuteScalar();
 						CALLEDORInfo.SetGUID(cmGuid);

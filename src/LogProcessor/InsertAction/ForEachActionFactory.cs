@@ -15,13 +15,13 @@ namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
                 string required = foreachNode.GetAttribute("required", "");
                 forEachAction.Required = required.Equals("true");
 
-                XPathNodeIterator dotdotActions = foreachNode.Select("child::*[name()!='WhenExitLoop']");
-                if (dotdotActions != null)
+                XPathNodeIterator childActions = foreachNode.Select("child::*[name()!='WhenExitLoop']");
+                if (childActions != null)
                 {
-                    while (dotdotActions.MoveNext())
+                    while (childActions.MoveNext())
                     {
                         forEachAction.AddAction(
-                            ActionFactory.Create(dotdotActions.Current));
+                            ActionFactory.Create(childActions.Current));
                     }
                 }
 
