@@ -128,7 +128,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor.Tests
                 Tuple.Create(2, "LOCALTIMESTAMP - interval '3 hours'", 0, "00:00:00", true),
                 Tuple.Create(24, "date_trunc('day', LOCALTIMESTAMP) - interval '1 second'", 0, "00:00:00", true),
                 Tuple.Create(24, "date_trunc('day', LOCALTIMESTAMP) - interval '1 second'", 0, "23:59:59", false),
-                Tuple.Create(24, "LOCALTIMESTAMP - interval '1 minute'", 0, "00:00:00", false),
+                Tuple.Create(24, "LOCALTIMESTAMP", 0, "00:00:00", false),
             };
             foreach (var c in cases)
             {
